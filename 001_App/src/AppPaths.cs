@@ -25,9 +25,9 @@ namespace App {
 		}
 
 		private static void CopyDirectory(string source, string destination) {
-			e.B(source);
+			UpdateInstaller.EnsureNoReparsePoints(source);
 			foreach (string text in Directory.GetFiles(source)) {
-				e.B(text);
+				UpdateInstaller.EnsureNoReparsePoints(text);
 				File.Copy(text, Path.Combine(destination, Path.GetFileName(text)), false);
 			}
 			foreach (string text2 in Directory.GetDirectories(source)) {

@@ -26,9 +26,9 @@ namespace App {
 					using (FileStream probe = File.Create(archivePath)) { }
 					File.Delete(archivePath);
 					installDir = Path.Combine(dataDirectory, StringTable.CachedString194(), Guid.NewGuid().ToString(StringTable.CachedString193()));
-					e.B(installDir);
+					UpdateInstaller.EnsureNoReparsePoints(installDir);
 					Directory.CreateDirectory(installDir);
-					zipStream = F.A(installDir);
+					zipStream = UpdateWorkspace.OpenLock(installDir);
 					launchContext.sn = Path.Combine(installDir, StringTable.CachedString638());
 					progress(0, StringTable.CachedString639(), 0L);
 					HttpClientHandler handler = new HttpClientHandler();
@@ -38,7 +38,7 @@ namespace App {
 					using (CancellationTokenSource cancelSource = new CancellationTokenSource(TimeSpan.FromMinutes(15)))
 					using (HttpResponseMessage response = await client.GetAsync(stateInfo.A.packageUrl, HttpCompletionOption.ResponseHeadersRead, cancelSource.Token)) {
 						response.EnsureSuccessStatusCode();
-						e.A(response.RequestMessage.RequestUri.ToString());
+						UpdateInstaller.ValidatePackageUrl(response.RequestMessage.RequestUri.ToString());
 						long? contentLength = response.Content.Headers.ContentLength;
 						if (contentLength.HasValue && contentLength.Value != stateInfo.A.size) {
 							throw new InvalidDataException(StringTable.CachedString291());
@@ -95,7 +95,7 @@ namespace App {
 					zipStream.Dispose();
 				}
 				if (!launched && installDir != null) {
-					F.A(installDir, false);
+					UpdateWorkspace.TryDelete(installDir, false);
 				}
 			}
 		}
@@ -103,7 +103,7 @@ namespace App {
 		private static async Task<byte[]> DownloadBytesAsync(HttpClient client, string url, int maxLength, CancellationToken token) {
 			using (HttpResponseMessage response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token)) {
 				response.EnsureSuccessStatusCode();
-				e.A(response.RequestMessage.RequestUri.ToString());
+				UpdateInstaller.ValidatePackageUrl(response.RequestMessage.RequestUri.ToString());
 				using (Stream stream = await response.Content.ReadAsStreamAsync())
 				using (MemoryStream memory = new MemoryStream()) {
 					byte[] buffer = new byte[8192];
@@ -126,12 +126,12 @@ namespace App {
 			isScrubbing = false;
 			isHovering = false;
 			if (stateSink != null) {
-				InvokeSafely(s);
+				InvokeSafely(ReleasePlayer);
 			}
 			overlayPanel.Visible = false;
 			TaskCompletionSource<bool> completionSource = new TaskCompletionSource<bool>();
 			readyCompletion = completionSource;
-			B(true);
+			PinChrome(true);
 			PostMessageToWeb(new {
 				text = StringTable.CachedString645(),
 				code = version

@@ -312,9 +312,9 @@ namespace App
                         commandName != StringTable.CachedString574() && GetStringSetting(commandObject, StringTable.CachedString601(), StringTable.CachedString18()).Equals(StringTable.CachedString543(), StringComparison.OrdinalIgnoreCase);
                     if (isEnabled)
                     {
-                        // When StatusMessage reports not ready, the load is abandoned silently: no
+                        // When PrepareAsync reports not ready, the load is abandoned silently: no
                         // state is changed and no acknowledgement is posted.
-                        bool ready = await StatusMessage();
+                        bool ready = await PrepareAsync();
                         if (!ready)
                         {
                             return;

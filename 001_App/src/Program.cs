@@ -10,14 +10,13 @@ namespace App {
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
 			ToolStripManager.Renderer = new AppRenderer();
-			args= new string[] { };
 
 bool createdNew;
 // Owning the named mutex marks this as the first running copy; createdNew false means another copy
 // already holds it.
 using (Mutex mutex=new Mutex(true, StringTable.CachedString0(), out createdNew)) {
-// Since args is emptied above, this check never finds the argument, so a second copy always exits
-// here.
+// A second copy runs only when it is started with the flag; without it, it shows the message and
+// exits here.
 if (!createdNew && Array.IndexOf(args, StringTable.CachedString1()) <0) {
 MessageBox.Show(StringTable.CachedString2(), StringTable.CachedString3());
  return; 
