@@ -12,26 +12,20 @@ namespace App {
 		public TType type { get; }
 	}
 
-	internal sealed class Notice<TType, TCommand, TSuccess> {
+	internal class Notice<TType, TCommand, TSuccess> {
 		internal Notice(TType type, TCommand command, TSuccess success) { this.type = type; this.command = command; this.success = success; }
 		public TType type { get; }
 		public TCommand command { get; }
 		public TSuccess success { get; }
 	}
 
-	internal sealed class StatusMessage<TType, TCommand, TSuccess, TReason> {
-		internal StatusMessage(TType type, TCommand command, TSuccess success, TReason reason) { this.type = type; this.command = command; this.success = success; this.reason = reason; }
-		public TType type { get; }
-		public TCommand command { get; }
-		public TSuccess success { get; }
+	internal sealed class StatusMessage<TType, TCommand, TSuccess, TReason> : Notice<TType, TCommand, TSuccess> {
+		internal StatusMessage(TType type, TCommand command, TSuccess success, TReason reason) : base(type, command, success) { this.reason = reason; }
 		public TReason reason { get; }
 	}
 
-	internal sealed class ErrorMessage<TType, TCommand, TSuccess, TError> {
-		internal ErrorMessage(TType type, TCommand command, TSuccess success, TError error) { this.type = type; this.command = command; this.success = success; this.error = error; }
-		public TType type { get; }
-		public TCommand command { get; }
-		public TSuccess success { get; }
+	internal sealed class ErrorMessage<TType, TCommand, TSuccess, TError> : Notice<TType, TCommand, TSuccess> {
+		internal ErrorMessage(TType type, TCommand command, TSuccess success, TError error) : base(type, command, success) { this.error = error; }
 		public TError error { get; }
 	}
 

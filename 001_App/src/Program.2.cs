@@ -497,7 +497,6 @@ namespace App
                     updater.Cancellation=cancel;
                     updater.CloseState=closeHandler;
                     updater.ClosureState=closure;
-                    ownerWindow=closeHandler.Dialog;
                     Label label=new Label();
                     label.Text=StringTable.CachedString151();
                     label.Dock=DockStyle.Top;
@@ -545,6 +544,7 @@ namespace App
                     updater.CancelButton.Click+=new EventHandler(updater.OnCancelButtonClick);
                     closeButton.Click+=new EventHandler(closeHandler.OnClose);
                     closeHandler.Dialog.FormClosing+=new FormClosingEventHandler(updater.OnFormClosing);
+                    ownerWindow=closeHandler.Dialog;
                     try
                     {
                         closeHandler.Dialog.ShowDialog(this);

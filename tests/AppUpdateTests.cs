@@ -1,0 +1,114 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using App;
+using Localization;
+using Xunit;
+
+namespace Tests
+{
+    // The App's strings come from its string table, so every path and marker below is built from
+    // the same StringTable calls the code makes, and holds whatever their text is.
+    public class AppUpdateTests : TempFolderTests
+    {
+        [Theory]
+        [InlineData("empty")]
+        [InlineData("too long")]
+        [InlineData("nul")]
+        [InlineData("leading slash")]
+        [InlineData("empty segment")]
+        [InlineData("dot segment")]
+        [InlineData("parent segment")]
+        [InlineData("trailing space")]
+        [InlineData("work folder")]
+        [InlineData("updater")]
+        public void ToRelativePath_RefusesUnsafeNames(string kind)
+        {
+            string path = kind == "empty" ? "" : kind == "too long" ? new string('a', 221)
+                : kind == "nul" ? "a" + StringTable.CachedString293() + "b"
+                : kind == "leading slash" ? StringTable.CachedString85() + "a"
+                : kind == "empty segment" ? "a/" + StringTable.CachedString18() + "/b"
+                : kind == "dot segment" ? "a/" + StringTable.CachedString225()
+                : kind == "parent segment" ? "a/" + StringTable.CachedString22() + "/b"
+                : kind == "trailing space" ? "a" + StringTable.CachedString50() + "/b"
+                : kind == "work folder" ? StringTable.CachedString191() + "/a"
+                : StringTable.CachedString195();
+            Assert.Throws<InvalidDataException>(() => UpdateInstaller.ToRelativePath(path));
+        }
+
+        [Theory]
+        [InlineData("a/../b", true)]
+        [InlineData("../x", false)]
+        [InlineData("../app2/x", false)]
+        public void ResolveUnder_KeepsPathsUnderBase(string relative, bool inside)
+        {
+            string root = Path.Combine(Root, "app");
+            if (inside) Assert.Equal(Path.Combine(root, "b"), UpdateInstaller.ResolveUnder(root, relative));
+            else Assert.Throws<InvalidDataException>(() => UpdateInstaller.ResolveUnder(root, relative));
+        }
+
+        // Only the outcomes that keep the folder: with the stand-in table the GUID format is not a
+        // valid format, so no folder is ever deleted and the deleting cases cannot be checked.
+        [Theory]
+        [InlineData(false, true, "verified", false)]
+        [InlineData(true, true, "none", false)]
+        [InlineData(true, true, "foreign", false)]
+        [InlineData(true, true, "oversize", false)]
+        [InlineData(true, false, "none", true)]
+        public void TryDelete_KeepsUnverifiedFolders(bool guidName, bool requireMarker, string marker, bool backup)
+        {
+            string dir = Dir(guidName ? Guid.NewGuid().ToString() : "not-a-guid");
+            File.WriteAllText(Path.Combine(dir, "f.txt"), "x");
+            if (backup) Dir(dir, StringTable.CachedString306());
+            string prefix = StringTable.CachedString311();
+            string verified = prefix + new string('0', Math.Max(0, 10 - prefix.Length)) + "1.2.3.4";
+            string text = marker == "verified" ? verified : marker == "foreign" ? (char)(prefix[0] + 1) + verified : verified + new string(' ', 130);
+            if (marker != "none") File.WriteAllText(Path.Combine(dir, StringTable.CachedString310()), text);
+
+            Assert.False(UpdateWorkspace.TryDelete(dir, requireMarker));
+            Assert.True(File.Exists(Path.Combine(dir, "f.txt")));
+        }
+
+        [Theory]
+        [InlineData(1048575, false)]
+        [InlineData(1048576, true)]
+        public void Size_ShowsMiBFromOneMiB(long bytes, bool mib)
+        {
+            string expected = mib ? (bytes / 1048576.0).ToString(StringTable.CachedString141()) + StringTable.CachedString278()
+                : (bytes / 1024.0).ToString(StringTable.CachedString147()) + StringTable.CachedString279();
+            Assert.Equal(expected, UpdateDialog.Size(bytes));
+        }
+
+        // A failed status throws before anything is read. A body over maxLength throws
+        // InvalidDataException: the response URL is checked first (with the stand-in table every
+        // URL is refused there, and plain http is not an update scheme), then the size cap.
+        [Theory]
+        [InlineData(404, typeof(HttpRequestException))]
+        [InlineData(200, typeof(InvalidDataException))]
+        public async Task DownloadBytesAsync_RefusesFailedAndOversizeResponses(int status, Type expected)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            using (var listener = new HttpListener())
+            using (var client = new HttpClient())
+            {
+                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                listener.Start();
+                Task serve = listener.GetContextAsync().ContinueWith(t =>
+                {
+                    t.Result.Response.StatusCode = status;
+                    try { t.Result.Response.OutputStream.Write(new byte[1001], 0, 1001); t.Result.Response.Close(); } catch (Exception) { }
+                });
+                MethodInfo download = typeof(MainForm).GetMethod("DownloadBytesAsync", BindingFlags.NonPublic | BindingFlags.Static);
+                var task = (Task<byte[]>)download.Invoke(null, new object[] { client, "http://127.0.0.1:" + port + "/m.json", 1000, CancellationToken.None });
+                Assert.IsType(expected, await Record.ExceptionAsync(() => task));
+                await Task.WhenAny(serve, Task.Delay(5000));
+            }
+        }
+    }
+}
