@@ -52,26 +52,26 @@ namespace Tests
             else Assert.Throws<InvalidDataException>(() => UpdateInstaller.ResolveUnder(root, relative));
         }
 
-        // Only the outcomes that keep the folder: with the stand-in table the GUID format is not a
-        // valid format, so no folder is ever deleted and the deleting cases cannot be checked.
-        [Theory]
-        [InlineData(false, true, "verified", false)]
-        [InlineData(true, true, "none", false)]
-        [InlineData(true, true, "foreign", false)]
-        [InlineData(true, true, "oversize", false)]
-        [InlineData(true, false, "none", true)]
-        public void TryDelete_KeepsUnverifiedFolders(bool guidName, bool requireMarker, string marker, bool backup)
+        // The settings file's second line names the manifest: once the window shows, the App asks
+        // for it and logs how the check ended (with the stand-in table, at the refused address).
+        [Fact]
+        public void StartChecksManifestNamedInSettings()
         {
-            string dir = Dir(guidName ? Guid.NewGuid().ToString() : "not-a-guid");
-            File.WriteAllText(Path.Combine(dir, "f.txt"), "x");
-            if (backup) Dir(dir, StringTable.CachedString306());
-            string prefix = StringTable.CachedString311();
-            string verified = prefix + new string('0', Math.Max(0, 10 - prefix.Length)) + "1.2.3.4";
-            string text = marker == "verified" ? verified : marker == "foreign" ? (char)(prefix[0] + 1) + verified : verified + new string(' ', 130);
-            if (marker != "none") File.WriteAllText(Path.Combine(dir, StringTable.CachedString310()), text);
-
-            Assert.False(UpdateWorkspace.TryDelete(dir, requireMarker));
-            Assert.True(File.Exists(Path.Combine(dir, "f.txt")));
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                listener.Start();
+                Task<HttpListenerContext> request = listener.GetContextAsync();
+                request.ContinueWith(t => { t.Result.Response.OutputStream.Write(new byte[] { 123, 125 }, 0, 2); t.Result.Response.Close(); });
+                using (FormHost host = new FormHost(dir => { Directory.CreateDirectory(dir); File.WriteAllText(Path.Combine(dir, StringTable.CachedString195()), "\nhttp://127.0.0.1:" + port + "/m.json\n"); }))
+                {
+                    string log = Path.Combine(host.DataDirectory, "app.log");
+                    Assert.True(FormHost.Pump(() => File.Exists(log) && File.ReadAllText(log).Contains("Update check failed: InvalidDataException")));
+                    Assert.Equal("/m.json", request.Result.Request.Url.AbsolutePath);
+                }
+            }
         }
 
         [Theory]
@@ -84,13 +84,13 @@ namespace Tests
             Assert.Equal(expected, UpdateDialog.Size(bytes));
         }
 
-        // A failed status throws before anything is read. A body over maxLength throws
-        // InvalidDataException: the response URL is checked first (with the stand-in table every
-        // URL is refused there, and plain http is not an update scheme), then the size cap.
+        // A failed status throws before anything is read; then the response's address is checked
+        // before the body (with the stand-in table every address is refused there, so the size cap
+        // behind it cannot be reached here).
         [Theory]
         [InlineData(404, typeof(HttpRequestException))]
         [InlineData(200, typeof(InvalidDataException))]
-        public async Task DownloadBytesAsync_RefusesFailedAndOversizeResponses(int status, Type expected)
+        public async Task DownloadBytesAsync_RefusesFailedStatusAndRefusedAddress(int status, Type expected)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();

@@ -127,6 +127,17 @@ namespace Tests {
 			}
 		}
 
+		// The settings file's first line is the start page. The stand-in reads the file, but no script
+		// runs to answer the page check, so the page does not come and the retry panel shows.
+		[Fact]
+		public void StartPageThatDoesNotAnswerShowsRetry() {
+			string page = Path.GetTempFileName();
+			using (FormHost host = new FormHost(dir => { Directory.CreateDirectory(dir); File.WriteAllText(Path.Combine(dir, S(195)), new Uri(page).AbsoluteUri + "\n"); })) {
+				Assert.True(FormHost.Pump(() => host.Form.Get<Panel>("retryPanel").Visible));
+			}
+			File.Delete(page);
+		}
+
 		[Fact]
 		public void CloseCommandClosesWithoutReply() {
 			using (FormHost host = new FormHost()) {
