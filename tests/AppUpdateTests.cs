@@ -52,25 +52,35 @@ namespace Tests
             else Assert.Throws<InvalidDataException>(() => UpdateInstaller.ResolveUnder(root, relative));
         }
 
+        // A server for one request on a free loopback port.
+        private static HttpListener Serve(int status, byte[] body, out string url, out Task<HttpListenerContext> request)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            url = "http://127.0.0.1:" + port + "/m.json";
+            request = listener.GetContextAsync();
+            request.ContinueWith(t =>
+            {
+                t.Result.Response.StatusCode = status;
+                try { t.Result.Response.OutputStream.Write(body, 0, body.Length); t.Result.Response.Close(); } catch (Exception) { }
+            });
+            return listener;
+        }
+
         // The settings file's second line names the manifest: once the window shows, the App asks
         // for it and logs how the check ended (with the stand-in table, at the refused address).
         [Fact]
         public void StartChecksManifestNamedInSettings()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-            using (var listener = new HttpListener())
+            using (Serve(200, new byte[] { 123, 125 }, out string url, out Task<HttpListenerContext> request))
+            using (FormHost host = new FormHost(dir => { Directory.CreateDirectory(dir); File.WriteAllText(Path.Combine(dir, StringTable.CachedString195()), "\n" + url + "\n"); }))
             {
-                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-                listener.Start();
-                Task<HttpListenerContext> request = listener.GetContextAsync();
-                request.ContinueWith(t => { t.Result.Response.OutputStream.Write(new byte[] { 123, 125 }, 0, 2); t.Result.Response.Close(); });
-                using (FormHost host = new FormHost(dir => { Directory.CreateDirectory(dir); File.WriteAllText(Path.Combine(dir, StringTable.CachedString195()), "\nhttp://127.0.0.1:" + port + "/m.json\n"); }))
-                {
-                    string log = Path.Combine(host.DataDirectory, "app.log");
-                    Assert.True(FormHost.Pump(() => File.Exists(log) && File.ReadAllText(log).Contains("Update check failed: InvalidDataException")));
-                    Assert.Equal("/m.json", request.Result.Request.Url.AbsolutePath);
-                }
+                string log = Path.Combine(host.DataDirectory, "app.log");
+                Assert.True(FormHost.Pump(() => File.Exists(log) && File.ReadAllText(log).Contains("Update check failed: InvalidDataException")));
+                Assert.Equal("/m.json", request.Result.Request.Url.AbsolutePath);
             }
         }
 
@@ -92,20 +102,11 @@ namespace Tests
         [InlineData(200, typeof(InvalidDataException))]
         public async Task DownloadBytesAsync_RefusesFailedStatusAndRefusedAddress(int status, Type expected)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-            using (var listener = new HttpListener())
+            using (Serve(status, new byte[1001], out string url, out Task<HttpListenerContext> serve))
             using (var client = new HttpClient())
             {
-                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-                listener.Start();
-                Task serve = listener.GetContextAsync().ContinueWith(t =>
-                {
-                    t.Result.Response.StatusCode = status;
-                    try { t.Result.Response.OutputStream.Write(new byte[1001], 0, 1001); t.Result.Response.Close(); } catch (Exception) { }
-                });
                 MethodInfo download = typeof(MainForm).GetMethod("DownloadBytesAsync", BindingFlags.NonPublic | BindingFlags.Static);
-                var task = (Task<byte[]>)download.Invoke(null, new object[] { client, "http://127.0.0.1:" + port + "/m.json", 1000, CancellationToken.None });
+                var task = (Task<byte[]>)download.Invoke(null, new object[] { client, url, 1000, CancellationToken.None });
                 Assert.IsType(expected, await Record.ExceptionAsync(() => task));
                 await Task.WhenAny(serve, Task.Delay(5000));
             }
