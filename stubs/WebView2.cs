@@ -44,8 +44,8 @@ namespace Microsoft.Web.WebView2.Core {
 			}
 		}
 
+		/// <summary>Nothing is loaded, so there is nothing to stop.</summary>
 		public void Stop() {
-			lastNavigationId++;
 		}
 
 		public Task<string> ExecuteScriptAsync(string javaScript) {
