@@ -84,6 +84,15 @@ namespace Tests
             }
         }
 
+        // The App checks the same signed manifest as the Updater, so the key built into it is the
+        // Updater's. (With the stand-in table the App's hash name is an entry's own name, so its
+        // signature check itself stops at the missing algorithm and can't be tested here.)
+        [Fact]
+        public void ReadEmbeddedKey_IsTheUpdatersKey()
+        {
+            Assert.Equal(Updater.PackageInstaller.ReadEmbeddedText(), UpdateInstaller.ReadEmbeddedKey());
+        }
+
         [Theory]
         [InlineData(1048575, false)]
         [InlineData(1048576, true)]
