@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using App;
@@ -114,8 +113,7 @@ namespace Tests
             using (Serve(status, new byte[1001], out string url, out Task<HttpListenerContext> serve))
             using (var client = new HttpClient())
             {
-                MethodInfo download = typeof(MainForm).GetMethod("DownloadBytesAsync", BindingFlags.NonPublic | BindingFlags.Static);
-                var task = (Task<byte[]>)download.Invoke(null, new object[] { client, url, 1000, CancellationToken.None });
+                var task = (Task<byte[]>)PrivateAccess.Call(typeof(MainForm), (object)null, "DownloadBytesAsync", client, url, 1000, CancellationToken.None);
                 Assert.IsType(expected, await Record.ExceptionAsync(() => task));
                 await Task.WhenAny(serve, Task.Delay(5000));
             }

@@ -15,7 +15,7 @@ using WebView = Microsoft.Web.WebView2.WinForms.WebView2;
 
 namespace Tests {
 	// Issue 4: the page bridge.
-	public class PageBridgeTests {
+	public class PageBridgeTests : TempFolderTests {
 		// StringTable.CachedString{n}(): whatever its text.
 		internal static string S(int n) => (string)typeof(StringTable).GetMethod("CachedString" + n, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
 
@@ -216,15 +216,11 @@ namespace Tests {
 
 		[Fact]
 		public void StoredIdIsReadAndLegacyFileRemoved() {
-			string directory = Path.Combine(Path.GetTempPath(), "id-" + Guid.NewGuid().ToString("N")), id = Guid.NewGuid().ToString();
-			try {
-				WriteId(directory, id);
-				File.WriteAllText(Path.Combine(directory, S(223)), Guid.NewGuid().ToString());
-				Assert.Equal(id, DeviceIdentity.LoadOrCreateId(directory));
-				Assert.False(File.Exists(Path.Combine(directory, S(223))));
-			} finally {
-				Directory.Delete(directory, true);
-			}
+			string directory = Path.Combine(Root, "id"), id = Guid.NewGuid().ToString();
+			WriteId(directory, id);
+			File.WriteAllText(Path.Combine(directory, S(223)), Guid.NewGuid().ToString());
+			Assert.Equal(id, DeviceIdentity.LoadOrCreateId(directory));
+			Assert.False(File.Exists(Path.Combine(directory, S(223))));
 		}
 
 		// Unreadable, empty, or protected text that is not a non-empty GUID of at most 36 characters.
@@ -235,15 +231,11 @@ namespace Tests {
 		[InlineData("00000000-0000-0000-0000-000000000000")]
 		[InlineData("{6f9619ff-8b86-d011-b42d-00c04fc964ff}")]
 		public void BadStoredIdIsRefused(string content) {
-			string directory = Path.Combine(Path.GetTempPath(), "id-" + Guid.NewGuid().ToString("N"));
-			try {
-				WriteId(directory, content);
-				if (content == "garbage") File.WriteAllBytes(Path.Combine(directory, S(222)), new byte[] { 1, 2, 3, 4 });
-				if (content == "empty") File.WriteAllBytes(Path.Combine(directory, S(222)), new byte[0]);
-				Assert.Throws<InvalidDataException>(() => DeviceIdentity.LoadOrCreateId(directory));
-			} finally {
-				Directory.Delete(directory, true);
-			}
+			string directory = Path.Combine(Root, "id");
+			WriteId(directory, content);
+			if (content == "garbage") File.WriteAllBytes(Path.Combine(directory, S(222)), new byte[] { 1, 2, 3, 4 });
+			if (content == "empty") File.WriteAllBytes(Path.Combine(directory, S(222)), new byte[0]);
+			Assert.Throws<InvalidDataException>(() => DeviceIdentity.LoadOrCreateId(directory));
 		}
 
 		// No separators here, so no hidden entry decides these outcomes.

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests {
 	// Issue 3: the main window.
-	public class WindowTests {
+	public class WindowTests : TempFolderTests {
 		static bool Key(MainForm form, Keys keys) => (bool)form.Call("ProcessCmdKey", Message.Create(form.Handle, 0x100, IntPtr.Zero, IntPtr.Zero), keys);
 
 		[Fact]
@@ -76,21 +76,14 @@ namespace Tests {
 		[InlineData(true)]
 		[InlineData(false)]
 		public void EnsureDirectoryKeepsExistingOrMakesNew(bool exists) {
-			string root = Path.Combine(Path.GetTempPath(), "ensure-" + Guid.NewGuid().ToString("N"));
-			string baseDirectory = Path.Combine(root, "base"), target = Path.Combine(root, "target");
-			try {
-				Directory.CreateDirectory(baseDirectory);
-				if (exists) {
-					Directory.CreateDirectory(target);
-					Directory.CreateDirectory(Path.Combine(baseDirectory, StringTable.CachedString191()));
-					File.WriteAllText(Path.Combine(baseDirectory, StringTable.CachedString191(), "old.txt"), "x");
-				}
-				Assert.Equal(target, AppPaths.EnsureDirectory(baseDirectory, target));
-				Assert.True(Directory.Exists(target));
-				Assert.Empty(Directory.GetFileSystemEntries(target));
-			} finally {
-				Directory.Delete(root, true);
+			string baseDirectory = Dir("base"), target = Path.Combine(Root, "target");
+			if (exists) {
+				Directory.CreateDirectory(target);
+				File.WriteAllText(Path.Combine(Dir("base", StringTable.CachedString191()), "old.txt"), "x");
 			}
+			Assert.Equal(target, AppPaths.EnsureDirectory(baseDirectory, target));
+			Assert.True(Directory.Exists(target));
+			Assert.Empty(Directory.GetFileSystemEntries(target));
 		}
 
 		// Suppressed, the 40-pixel bar shows the animation's fraction and the strip slides up; otherwise it keeps 40.
