@@ -107,6 +107,7 @@ namespace Tests {
 				host.Send(Command(name, arguments));
 				Dictionary<string, object> reply = Reply(host);
 				Assert.Equal(name, reply["command"]);
+				Assert.Equal(false, reply["success"]);
 				Assert.Equal(S(615), reply["error"]);
 				Assert.Equal(1.0, host.Form.Get<double>("playbackRate"));
 			}

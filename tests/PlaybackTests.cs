@@ -45,7 +45,7 @@ namespace Tests {
 				Dictionary<string, object> reply = host.Posted[0], status = host.Posted[1];
 				Assert.Equal(StringTable.CachedString611(), reply["type"]);
 				Assert.Equal(name, reply["command"]);
-				Assert.Equal(true, reply["success"]);
+				Assert.Equal(false, reply["success"]);
 				Assert.Equal(StringTable.CachedString615(), reply["error"]);
 				Assert.Null(form.Get<MpvPlayer>("stateSink"));
 				Assert.False(form.Get<bool>("isMuted"));

@@ -26,7 +26,7 @@ namespace Tests {
 				Assert.True(FormHost.Pump(() => host.Posted.Count > 0));
 				Dictionary<string, object> reply = host.Posted.Single();
 				Assert.Equal(name, reply["command"]);
-				Assert.Equal(true, reply["success"]);
+				Assert.Equal(dialogOpen, reply["success"]);
 				Assert.Equal(dialogOpen ? null : StringTable.CachedString615(), reply.TryGetValue("error", out object error) ? error : null);
 				if (dialogOpen) Assert.Same(open, host.Form.Get<Form>("ownerWindow"));
 				else Assert.Null(host.Form.Get<Form>("ownerWindow"));

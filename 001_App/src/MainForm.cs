@@ -487,7 +487,7 @@ namespace App
                 // Logs the command name, exception type and stack trace. The message text is not
                 // logged.
                 LogMessage(StringTable.CachedString614() + commandName + StringTable.CachedString50() + ex.GetType().Name + StringTable.CachedString50() + ex.StackTrace);
-                PostMessageToWeb(new ErrorMessage<string, string, bool, string>(StringTable.CachedString611(), commandName, true, StringTable.CachedString615()));
+                PostMessageToWeb(new ErrorMessage<string, string, bool, string>(StringTable.CachedString611(), commandName, false, StringTable.CachedString615()));
                 if (commandName == StringTable.CachedString573() || commandName == StringTable.CachedString574())
                 {
                     // A failed load stops playback, then restores isPlaying and isPaused before

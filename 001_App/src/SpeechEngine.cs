@@ -296,7 +296,11 @@ namespace App
                     {
                         byte[] chunk = new byte[Math.Min(3200, audio.Length - offset)];
                         Array.Copy(audio, offset, chunk, 0, chunk.Length);
-                        VoskAcceptWaveform(recognizer, chunk, chunk.Length);
+                        if (VoskAcceptWaveform(recognizer, chunk, chunk.Length) != 0)
+                        {
+                            string text = ReadJsonField(VoskResult(recognizer), Localization.StringTable.CachedString267());
+                            if (text.Length > 0) return text;
+                        }
                     }
                     return ReadJsonField(VoskFinalResult(recognizer), Localization.StringTable.CachedString267());
                 }

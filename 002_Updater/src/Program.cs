@@ -70,13 +70,14 @@ namespace Updater
                                     if (key == null) continue;
                                     string location = Convert.ToString(key.GetValue(Messages.h(), ""));
                                     // The registry entry is updated only when its stored location
-                                    // resolves to this application folder. Registry errors do not
-                                    // fail an update that has already been applied.
+                                    // resolves to this application folder. Registry errors and a
+                                    // stored location that is not a valid path do not fail an
+                                    // update that has already been applied.
                                     if (location != "" && Path.GetFullPath(location).TrimEnd('\\').Equals(applicationDir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) key.SetValue(Messages.i(), manifest.version);
                                 }
                             }
                         }
-                        catch (SecurityException) { } catch (UnauthorizedAccessException) { } catch (IOException) { }
+                        catch (SecurityException) { } catch (UnauthorizedAccessException) { } catch (IOException) { } catch (ArgumentException) { } catch (NotSupportedException) { }
                         // This marker later allows DeleteStaleInstalls to remove the folder. It is
                         // written only after a successful update.
                         File.WriteAllText(Path.Combine(updaterDir, "update-version.txt"), Messages.j() + manifest.version);
