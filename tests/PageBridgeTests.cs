@@ -75,7 +75,7 @@ namespace Tests {
 
 		public static TheoryData<string, Dictionary<string, object>, string, object> Applied => new TheoryData<string, Dictionary<string, object>, string, object> {
 			{ S(582), Obj(66, 2), "playbackRate", 2.0 },
-			{ S(584), Obj(599, S(131)), "startPage", S(131) },
+			{ S(584), Obj(599, S(131)), "scaleMode", S(131) },
 			{ S(585), Obj(607, S(608)), "isTopmost", true },
 			{ S(586), Obj(609, S(543).ToUpperInvariant()), "isControlsVisible", true },
 			{ S(587), Obj(), null, null },

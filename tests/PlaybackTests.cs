@@ -32,14 +32,14 @@ namespace Tests {
 			string name = paused ? StringTable.CachedString574() : StringTable.CachedString573();
 			using (FormHost host = new FormHost()) {
 				MainForm form = host.Form;
-				form.Set("stateSink", Player());
-				form.Set("isMuted", true);
+				form.Set("player", Player());
+				form.Set("isFileActive", true);
 				form.Get<Panel>("overlayPanel").Visible = true;
 				form.Set("mediaDuration", 59.9);
 				form.Set("seekPosition", 12.7);
-				form.Set("dragOffset", 3.5);
-				form.Set("clickCount", 640);
-				form.Set("retryCount", 360);
+				form.Set("mediaOffset", 3.5);
+				form.Set("mediaWidth", 640);
+				form.Set("mediaHeight", 360);
 				host.Send(Command(name, new Dictionary<string, object> { { StringTable.CachedString128(), "not a url" } }));
 				Assert.True(FormHost.Pump(() => host.Posted.Count >= 2));
 				Dictionary<string, object> reply = host.Posted[0], status = host.Posted[1];
@@ -47,10 +47,10 @@ namespace Tests {
 				Assert.Equal(name, reply["command"]);
 				Assert.Equal(false, reply["success"]);
 				Assert.Equal(StringTable.CachedString615(), reply["error"]);
-				Assert.Null(form.Get<MpvPlayer>("stateSink"));
-				Assert.False(form.Get<bool>("isMuted"));
+				Assert.Null(form.Get<MpvPlayer>("player"));
+				Assert.False(form.Get<bool>("isFileActive"));
 				Assert.False(form.Get<Panel>("overlayPanel").Visible);
-				Assert.True(form.Get<bool>("isPlaying"));
+				Assert.True(form.Get<bool>("isCommandLoad"));
 				Assert.Equal(paused, form.Get<bool>("isPaused"));
 				Assert.Equal(StringTable.CachedString137(), status["type"]);
 				Assert.Equal(paused ? StringTable.CachedString139() : StringTable.CachedString138(), status["kind"]);
@@ -63,7 +63,7 @@ namespace Tests {
 		}
 
 		// Each case stops at another guard of SnapshotPlaybackState and ApplyVideoScaling (past them,
-		// the first resets dragOffset from the bare player and the second throws on its properties).
+		// the first resets mediaOffset from the bare player and the second throws on its properties).
 		// ReportStatus stays silent while not playing.
 		[Theory]
 		[InlineData(false, true, true, false)]
@@ -72,15 +72,15 @@ namespace Tests {
 		public void PlaybackRulesReturnEarly(bool player, bool muted, bool scrubbing, bool paused) {
 			using (FormHost host = new FormHost()) {
 				MainForm form = host.Form;
-				if (player) form.Set("stateSink", Player());
-				form.Set("isMuted", muted);
-				form.Set("isScrubbing", scrubbing);
+				if (player) form.Set("player", Player());
+				form.Set("isFileActive", muted);
+				form.Set("isFileLoaded", scrubbing);
 				form.Set("isPaused", paused);
-				form.Set("dragOffset", 7.0);
+				form.Set("mediaOffset", 7.0);
 				form.Call("SnapshotPlaybackState");
 				form.Call("ApplyVideoScaling");
 				form.Call("ReportStatus", "a", "b", "c");
-				Assert.Equal(7.0, form.Get<double>("dragOffset"));
+				Assert.Equal(7.0, form.Get<double>("mediaOffset"));
 				Assert.Empty(host.Posted);
 			}
 		}
@@ -109,13 +109,13 @@ namespace Tests {
 			byte[] flag;
 			using (FormHost host = new FormHost()) {
 				DiagnosticsItem(host.Form).PerformClick();
-				Assert.True(host.Form.Get<bool>("isLoading"));
-				Assert.True(host.Form.Get<PlaybackDiagnostics>("layoutState").Enabled);
+				Assert.True(host.Form.Get<bool>("isDiagnosticsEnabled"));
+				Assert.True(host.Form.Get<PlaybackDiagnostics>("diagnostics").Enabled);
 				flag = File.ReadAllBytes(Path.Combine(host.DataDirectory, name));
 			}
 			using (FormHost host = new FormHost(directory => { Directory.CreateDirectory(directory); File.WriteAllBytes(Path.Combine(directory, name), flag); })) {
 				Assert.True(DiagnosticsItem(host.Form).Checked);
-				Assert.True(host.Form.Get<PlaybackDiagnostics>("layoutState").Enabled);
+				Assert.True(host.Form.Get<PlaybackDiagnostics>("diagnostics").Enabled);
 			}
 		}
 	}

@@ -20,7 +20,7 @@ namespace Tests {
 			using (Form open = new Form()) {
 				if (dialogOpen) {
 					open.Show();
-					host.Form.Set("ownerWindow", open);
+					host.Form.Set("voiceDialog", open);
 				}
 				host.Send(PlaybackTests.Command(name, new Dictionary<string, object>()));
 				Assert.True(FormHost.Pump(() => host.Posted.Count > 0));
@@ -28,8 +28,8 @@ namespace Tests {
 				Assert.Equal(name, reply["command"]);
 				Assert.Equal(dialogOpen, reply["success"]);
 				Assert.Equal(dialogOpen ? null : StringTable.CachedString615(), reply.TryGetValue("error", out object error) ? error : null);
-				if (dialogOpen) Assert.Same(open, host.Form.Get<Form>("ownerWindow"));
-				else Assert.Null(host.Form.Get<Form>("ownerWindow"));
+				if (dialogOpen) Assert.Same(open, host.Form.Get<Form>("voiceDialog"));
+				else Assert.Null(host.Form.Get<Form>("voiceDialog"));
 			}
 		}
 

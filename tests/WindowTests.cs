@@ -59,7 +59,7 @@ namespace Tests {
 				Rectangle normal = host.Form.Bounds;
 				strip.Call("OnMouseDoubleClick", new MouseEventArgs(button, 2, item.Left + 2, item.Top + 2, 0));
 				Assert.Equal(normal, host.Form.Bounds);
-				Assert.False(host.Form.Get<bool>("isCursorVisible"));
+				Assert.False(host.Form.Get<bool>("isFullscreen"));
 			}
 		}
 
@@ -94,8 +94,8 @@ namespace Tests {
 		public void BackdropHeightFollowsAnimationOnlyWhileSuppressed(bool suppressed, double shown, int height) {
 			using (FormHost host = new FormHost()) {
 				host.Form.Set("isSuppressed", suppressed);
-				host.Form.Set("targetVolume", shown);
-				host.Form.Call("PlaybackStats");
+				host.Form.Set("stripFraction", shown);
+				host.Form.Call("LayoutStrip");
 				Panel backdrop = host.Form.Get<Panel>("backdropPanel");
 				Assert.Equal(height, backdrop.Height);
 				Assert.Equal(height - 40, host.Form.Get<ToolStrip>("topToolStrip").Top);
@@ -118,7 +118,7 @@ namespace Tests {
 		public void HitTestMarksSixPixelEdges(int x, int y, bool fullscreen, int hit) {
 			using (FormHost host = new FormHost()) {
 				MainForm form = host.Form;
-				form.Set("isCursorVisible", fullscreen);
+				form.Set("isFullscreen", fullscreen);
 				Point screen = form.PointToScreen(new Point(x < 0 ? form.ClientSize.Width + x : x, y < 0 ? form.ClientSize.Height + y : y));
 				object[] args = { Message.Create(form.Handle, 0x84, IntPtr.Zero, new IntPtr((screen.Y & 0xFFFF) << 16 | (screen.X & 0xFFFF))) };
 				form.Call("WndProc", args);
@@ -135,13 +135,13 @@ namespace Tests {
 				MainForm form = host.Form;
 				DateTime start = DateTime.UtcNow;
 				form.Call("SetControlsVisible", false, start);
-				form.Call("UpdateActivity", start.AddMilliseconds(100));
-				Assert.Equal(0.5, form.Get<double>("targetVolume"), 6);
+				form.Call("UpdateStripFraction", start.AddMilliseconds(100));
+				Assert.Equal(0.5, form.Get<double>("stripFraction"), 6);
 				form.Call("SetControlsVisible", true, start.AddMilliseconds(150));
-				form.Call("UpdateActivity", start.AddMilliseconds(250));
-				Assert.Equal(0.625, form.Get<double>("targetVolume"), 6);
-				form.Call("UpdateActivity", start.AddMilliseconds(400));
-				Assert.Equal(1, form.Get<double>("targetVolume"));
+				form.Call("UpdateStripFraction", start.AddMilliseconds(250));
+				Assert.Equal(0.625, form.Get<double>("stripFraction"), 6);
+				form.Call("UpdateStripFraction", start.AddMilliseconds(400));
+				Assert.Equal(1, form.Get<double>("stripFraction"));
 			}
 		}
 	}

@@ -15,7 +15,7 @@ namespace App
         /// <summary>
         /// Starts playback of an absolute URL. A bad URL, or one that carries user info, throws
         /// before any state changes. On failure the overlay is hidden, the web page is told when
-        /// not isPlaying, and the exception is rethrown.
+        /// not isCommandLoad, and the exception is rethrown.
         /// </summary>
         private void PlayFile(string originalUrl,double initialSeconds, Dictionary<string, object> options = null)
         {
@@ -23,7 +23,7 @@ namespace App
             // that is being replaced.
             if (readyCompletion != null) CancelPendingWait();
             // Loading while the window is being resized or dragged is ignored, not queued.
-            if (isResizing || isDragging) return;
+            if (isResizing || isFormClosing) return;
             Uri parsedUrl;
             if (!Uri.TryCreate(originalUrl, UriKind.Absolute, out parsedUrl) || ((parsedUrl.Scheme != StringTable.CachedString52() && parsedUrl.Scheme != StringTable.CachedString61()) || parsedUrl.UserInfo != StringTable.CachedString18())) throw new Exception(StringTable.CachedString62());
             // NaN, infinite or negative start times fall back to 0 before they are formatted into
@@ -32,36 +32,36 @@ namespace App
             overlayPanel.Visible = true; PinChrome(isSuppressed); if (!isSuppressed) overlayPanel.BringToFront();
             try
             {
-                if (layoutState != null && isMuted) layoutState.SafeTrack(StringTable.CachedString63());
-                isMuted = false; isScrubbing = false; isHovering = false;
-                messageParams = PlaybackRequest.Create(originalUrl,options);
+                if (diagnostics != null && isFileActive) diagnostics.SafeTrack(StringTable.CachedString63());
+                isFileActive = false; isFileLoaded = false; isPlaybackRestarted = false;
+                playbackRequest = PlaybackRequest.Create(originalUrl,options);
                 // Each play creates a fresh player on the video panel. The previous one is
                 // disposed first so two never render into the same handle.
-                if(stateSink!=null) stateSink.Dispose();
-                stateSink = new MpvPlayer(videoPanel.Handle);
+                if(player!=null) player.Dispose();
+                player = new MpvPlayer(videoPanel.Handle);
                 // Numbers are formatted with the invariant culture so that a comma decimal
                 // separator never reaches the player.
-                stateSink.SetProperty(StringTable.CachedString60(), volume.ToString(CultureInfo.InvariantCulture));
-                if(Array.IndexOf(commandLine,StringTable.CachedString1())>=0) stateSink.SetProperty(StringTable.CachedString64(), StringTable.CachedString65());
-                if (isPlaying) { stateSink.SetProperty(StringTable.CachedString66(), playbackRate.ToString(CultureInfo.InvariantCulture)); stateSink.SetProperty(StringTable.CachedString67(), lastUrl); }
-                stateSink.SetProperty(StringTable.CachedString68(), isTopmost ? StringTable.CachedString70() : StringTable.CachedString69());
-                if(layoutState != null && layoutState.Enabled)
+                player.SetProperty(StringTable.CachedString60(), volume.ToString(CultureInfo.InvariantCulture));
+                if(Array.IndexOf(commandLine,StringTable.CachedString1())>=0) player.SetProperty(StringTable.CachedString64(), StringTable.CachedString65());
+                if (isCommandLoad) { player.SetProperty(StringTable.CachedString66(), playbackRate.ToString(CultureInfo.InvariantCulture)); player.SetProperty(StringTable.CachedString67(), preferredLanguage); }
+                player.SetProperty(StringTable.CachedString68(), isTopmost ? StringTable.CachedString70() : StringTable.CachedString69());
+                if(diagnostics != null && diagnostics.Enabled)
                 {
-                    stateSink.SetBoolProperty(true); layoutState.SafeConnect(new Func<String,String>(stateSink.GetProperty),messageParams,originalUrl);
+                    player.SetBoolProperty(true); diagnostics.SafeConnect(new Func<String,String>(player.GetProperty),playbackRequest,originalUrl);
                 }
                 // The start offset is appended to an option string. For example, 12.5 is sent as
                 // the text "12.5" after that option prefix.
-                stateSink.Command(new string[] { StringTable.CachedString71(), originalUrl, StringTable.CachedString72(), StringTable.CachedString73(), StringTable.CachedString74()+initialSeconds.ToString(CultureInfo.InvariantCulture) });
-                stateSink.SetProperty(StringTable.CachedString75(), StringTable.CachedString70());
-                // isMuted is set only after the load command succeeds, so an exception leaves it
+                player.Command(new string[] { StringTable.CachedString71(), originalUrl, StringTable.CachedString72(), StringTable.CachedString73(), StringTable.CachedString74()+initialSeconds.ToString(CultureInfo.InvariantCulture) });
+                player.SetProperty(StringTable.CachedString75(), StringTable.CachedString70());
+                // isFileActive is set only after the load command succeeds, so an exception leaves it
                 // false and the event loop ignores this file.
-                isMuted = true; AttachNativeVideo(); uiTimer.Start(); titleLabel.Text = StringTable.CachedString76();
-                if (isPlaying) ReportStatus(StringTable.CachedString77(), StringTable.CachedString18(), StringTable.CachedString18());
+                isFileActive = true; AttachNativeVideo(); uiTimer.Start(); titleLabel.Text = StringTable.CachedString76();
+                if (isCommandLoad) ReportStatus(StringTable.CachedString77(), StringTable.CachedString18(), StringTable.CachedString18());
             }
             catch
             {
-                if (layoutState!=null) layoutState.SafeTrack(StringTable.CachedString78());
-                overlayPanel.Visible = false; if (!isPlaying) { PinChrome(false); PostMessageToWeb((Object)new StatusNotice<string>(StringTable.CachedString79())); }
+                if (diagnostics!=null) diagnostics.SafeTrack(StringTable.CachedString78());
+                overlayPanel.Visible = false; if (!isCommandLoad) { PinChrome(false); PostMessageToWeb((Object)new StatusNotice<string>(StringTable.CachedString79())); }
                 throw;
             }
         }
@@ -71,12 +71,12 @@ namespace App
         /// </summary>
         private void StopPlayback()
         {
-            isMuted=false; isScrubbing=false; isHovering=false;
-            if(stateSink!=null) InvokeSafely(new Action(ReleasePlayer));
+            isFileActive=false; isFileLoaded=false; isPlaybackRestarted=false;
+            if(player!=null) InvokeSafely(new Action(ReleasePlayer));
             overlayPanel.Visible=false; if(!isSuppressed) PinChrome(false);
         }
         /// <summary>
-        /// The snapshot must run while isMuted is still true, because SnapshotPlaybackState returns
+        /// The snapshot must run while isFileActive is still true, because SnapshotPlaybackState returns
         /// early otherwise. finishedWatch keeps the earlier value for the status report.
         /// </summary>
         private void EndPlayback(bool notify)
@@ -84,16 +84,16 @@ namespace App
             // Pending ready waits are resolved with false and the wait index is advanced, so a
             // late end-file event cannot complete a newer wait.
             CancelPendingWait();
-            if(isMuted && layoutState!=null) layoutState.SafeTrack(StringTable.CachedString80());
-            bool finishedWatch = isMuted;
+            if(isFileActive && diagnostics!=null) diagnostics.SafeTrack(StringTable.CachedString80());
+            bool finishedWatch = isFileActive;
             SnapshotPlaybackState();
-            isMuted=false;
-            if(stateSink!=null) InvokeSafely(new Action(ReleasePlayerAfterEnd));
+            isFileActive=false;
+            if(player!=null) InvokeSafely(new Action(ReleasePlayerAfterEnd));
             overlayPanel.Visible=false;
             PinChrome(false);
             ((Control)webView).BringToFront();
-            if(finishedWatch && isPlaying) ReportStatus(StringTable.CachedString81(),StringTable.CachedString18(),StringTable.CachedString18());
-            isScrubbing=false; isHovering=false;
+            if(finishedWatch && isCommandLoad) ReportStatus(StringTable.CachedString81(),StringTable.CachedString18(),StringTable.CachedString18());
+            isFileLoaded=false; isPlaybackRestarted=false;
             if(notify) PostMessageToWeb(new StatusNotice<string>(StringTable.CachedString82()));
         }
         /// <summary>
@@ -104,16 +104,16 @@ namespace App
         {
             List<Object> data = new List<object>();
             // The count is read as a double and truncated. Every index below it is then queried.
-            int count = (int)stateSink.GetDoubleProperty(StringTable.CachedString83());
+            int count = (int)player.GetDoubleProperty(StringTable.CachedString83());
             for(int i = 0; i < count; i++)
             {
                 String k = StringTable.CachedString84()+i+StringTable.CachedString85();
                 data.Add(new Dictionary<string,object>{
-                    {StringTable.CachedString86(),(int)stateSink.GetDoubleProperty(k+StringTable.CachedString86())},
-                    {StringTable.CachedString87(),stateSink.GetProperty(k+StringTable.CachedString87())},
-                    {StringTable.CachedString88(),stateSink.GetProperty(k+StringTable.CachedString88())},
-                    {StringTable.CachedString89(),stateSink.GetProperty(k+StringTable.CachedString89())},
-                    {StringTable.CachedString90(),stateSink.GetProperty(k+StringTable.CachedString90())==StringTable.CachedString65()}});
+                    {StringTable.CachedString86(),(int)player.GetDoubleProperty(k+StringTable.CachedString86())},
+                    {StringTable.CachedString87(),player.GetProperty(k+StringTable.CachedString87())},
+                    {StringTable.CachedString88(),player.GetProperty(k+StringTable.CachedString88())},
+                    {StringTable.CachedString89(),player.GetProperty(k+StringTable.CachedString89())},
+                    {StringTable.CachedString90(),player.GetProperty(k+StringTable.CachedString90())==StringTable.CachedString65()}});
             }
             return data.ToArray();
         }
@@ -123,76 +123,76 @@ namespace App
         /// </summary>
         private void ProcessMpvEvents()
         {
-            if(stateSink != null)
+            if(player != null)
             {
                 for(int r = 0; r < 100; r++)
                 {
-                    MpvPlayer.MpvEvent mpvEvent=stateSink.WaitEvent(); if(mpvEvent.EventId==0) break;
-                    if(layoutState!=null && layoutState.Enabled) {
+                    MpvPlayer.MpvEvent mpvEvent=player.WaitEvent(); if(mpvEvent.EventId==0) break;
+                    if(diagnostics!=null && diagnostics.Enabled) {
                         // Diagnostics only. This block records events, and the state changes below
                         // run whether or not it is enabled.
-                        if(mpvEvent.EventId==2) layoutState.TrackLog(stateSink.ReadEventData(mpvEvent));
+                        if(mpvEvent.EventId==2) diagnostics.TrackLog(player.ReadEventData(mpvEvent));
                         else if(mpvEvent.EventId==7)
                         {
                             // End-file data is two Int32 values: a code at offset 0 and an error
                             // at offset 4. A null pointer gives -1 and 0 here.
                             int code = mpvEvent.Data==IntPtr.Zero?-1 : Marshal.ReadInt32(mpvEvent.Data);
                             Int32 error = mpvEvent.Data==IntPtr.Zero?0:Marshal.ReadInt32(mpvEvent.Data,4);
-                            layoutState.SafeTrack(StringTable.CachedString91()+code,error);
+                            diagnostics.SafeTrack(StringTable.CachedString91()+code,error);
                         }
-                        else if(mpvEvent.EventId==8) layoutState.SafeTrack(StringTable.CachedString92());
-                        else if(mpvEvent.EventId==21) layoutState.SafeTrack(StringTable.CachedString93());
-                        else if(mpvEvent.EventId==20) layoutState.SafeTrack(StringTable.CachedString94());
+                        else if(mpvEvent.EventId==8) diagnostics.SafeTrack(StringTable.CachedString92());
+                        else if(mpvEvent.EventId==21) diagnostics.SafeTrack(StringTable.CachedString93());
+                        else if(mpvEvent.EventId==20) diagnostics.SafeTrack(StringTable.CachedString94());
                     }
-                    if(mpvEvent.EventId==21 && isMuted) isHovering=true;
-                    // The first file-loaded event after a play sets isScrubbing.
+                    if(mpvEvent.EventId==21 && isFileActive) isPlaybackRestarted=true;
+                    // The first file-loaded event after a play sets isFileLoaded.
                     // SnapshotPlaybackState, PublishPlaylist and ApplyVideoScaling depend on it.
-                    if(mpvEvent.EventId==8 && isMuted)
+                    if(mpvEvent.EventId==8 && isFileActive)
                     {
-                        isScrubbing=true; lastVolume=stateSink.GetDoubleProperty(StringTable.CachedString95());
-                        PostMessageToWeb(new MediaInfoNotice<String,Double,Double,Double>(StringTable.CachedString96(),lastVolume,stateSink.GetDoubleProperty(StringTable.CachedString97()),stateSink.GetDoubleProperty(StringTable.CachedString98())));
+                        isFileLoaded=true; currentDuration=player.GetDoubleProperty(StringTable.CachedString95());
+                        PostMessageToWeb(new MediaInfoNotice<String,Double,Double,Double>(StringTable.CachedString96(),currentDuration,player.GetDoubleProperty(StringTable.CachedString97()),player.GetDoubleProperty(StringTable.CachedString98())));
                         RebuildTrackMenus(); ApplyVideoScaling(); PublishPlaylist();
-                        LogMessage(StringTable.CachedString99()+stateSink.GetProperty(StringTable.CachedString100()));
+                        LogMessage(StringTable.CachedString99()+player.GetProperty(StringTable.CachedString100()));
                     }
-                    if(mpvEvent.EventId==7 && isMuted) {
+                    if(mpvEvent.EventId==7 && isFileActive) {
                         // Here a null pointer reads as code 0, which ends playback like a normal
                         // end-of-file.
                         Int32 code = mpvEvent.Data==IntPtr.Zero?0:Marshal.ReadInt32(mpvEvent.Data);
-                        // Codes 0 and 4 finish the watch. Other end-file codes keep isMuted set.
+                        // Codes 0 and 4 finish the watch. Other end-file codes keep isFileActive set.
                         if(code==0 || code==4)
                         {
-                            SnapshotPlaybackState(); isMuted=false; overlayPanel.Visible=false;
+                            SnapshotPlaybackState(); isFileActive=false; overlayPanel.Visible=false;
                             // With code 4 the chrome stays pinned while suppressed. Any other
                             // finish always unpins it.
                             if(code!=4 || !isSuppressed) PinChrome(false);
                             // The error is read from offset 4 only when code is 4. That branch
                             // cannot be reached with a null pointer, because a null pointer gives
                             // code 0.
-                            if(isPlaying) ReportStatus(code==4?StringTable.CachedString79():StringTable.CachedString101(),code==4?StringTable.CachedString102():StringTable.CachedString18(),code==4?StringTable.CachedString103()+Marshal.ReadInt32(mpvEvent.Data,4):StringTable.CachedString18());
+                            if(isCommandLoad) ReportStatus(code==4?StringTable.CachedString79():StringTable.CachedString101(),code==4?StringTable.CachedString102():StringTable.CachedString18(),code==4?StringTable.CachedString103()+Marshal.ReadInt32(mpvEvent.Data,4):StringTable.CachedString18());
                             PostMessageToWeb(new StatusNotice<string>(code==4?StringTable.CachedString79():StringTable.CachedString101()));
                             titleLabel.Text=code==4?StringTable.CachedString105():StringTable.CachedString104();
                         }
                     }
                 }
-                if(isMuted)
+                if(isFileActive)
                 {
-                    if(layoutState!=null) { layoutState.SampleProperties(new Func<String,String>(stateSink.GetProperty)); UpdateDiagnostics(); }
-                    lastVolume=stateSink.GetDoubleProperty(StringTable.CachedString95());
-                    Double current = stateSink.GetDoubleProperty(StringTable.CachedString106());
-                    Boolean playing = stateSink.GetProperty(StringTable.CachedString75())==StringTable.CachedString65();
+                    if(diagnostics!=null) { diagnostics.SampleProperties(new Func<String,String>(player.GetProperty)); UpdateDiagnostics(); }
+                    currentDuration=player.GetDoubleProperty(StringTable.CachedString95());
+                    Double current = player.GetDoubleProperty(StringTable.CachedString106());
+                    Boolean playing = player.GetProperty(StringTable.CachedString75())==StringTable.CachedString65();
                     // Seek bar range is 0 to 1000. For example, at 30 s of 120 s it shows 250. A
                     // zero duration gives 0 instead of dividing by zero. The bar is left alone
                     // while the user drags it.
-                    if(!isSeeking) seekBar.Value = lastVolume>0 ? Math.Max(0,Math.Min(1000,(Int32)(current/lastVolume*1000))) : 0;
+                    if(!isSeeking) seekBar.Value = currentDuration>0 ? Math.Max(0,Math.Min(1000,(Int32)(current/currentDuration*1000))) : 0;
                     pauseButton.Text = playing ? StringTable.CachedString107() : StringTable.CachedString15();
                     // Negative times are clamped to 0 because TimeSpan formatting of a negative
                     // value would add a sign.
-                    titleLabel.Text=TimeSpan.FromSeconds(Math.Max(0,current)).ToString(StringTable.CachedString108())+StringTable.CachedString109()+TimeSpan.FromSeconds(Math.Max(0,lastVolume)).ToString(StringTable.CachedString108());
-                    PostMessageToWeb(new PlaybackProgress<String,Double,Double,Boolean,Boolean,Double,Double,Double,Object>(StringTable.CachedString110(),current,lastVolume,playing,true,stateSink.GetDoubleProperty(StringTable.CachedString97()),stateSink.GetDoubleProperty(StringTable.CachedString98()),stateSink.GetDoubleProperty(StringTable.CachedString60()),GetTrackList()));
-                    if(isPlaying) { PublishPlaylist(); ReportStatus(!isScrubbing || !isHovering || stateSink.GetProperty(StringTable.CachedString111())==StringTable.CachedString65() || stateSink.GetProperty(StringTable.CachedString112())==StringTable.CachedString65() ? StringTable.CachedString77() : playing?StringTable.CachedString75() : StringTable.CachedString113(),StringTable.CachedString18(),StringTable.CachedString18()); }
+                    titleLabel.Text=TimeSpan.FromSeconds(Math.Max(0,current)).ToString(StringTable.CachedString108())+StringTable.CachedString109()+TimeSpan.FromSeconds(Math.Max(0,currentDuration)).ToString(StringTable.CachedString108());
+                    PostMessageToWeb(new PlaybackProgress<String,Double,Double,Boolean,Boolean,Double,Double,Double,Object>(StringTable.CachedString110(),current,currentDuration,playing,true,player.GetDoubleProperty(StringTable.CachedString97()),player.GetDoubleProperty(StringTable.CachedString98()),player.GetDoubleProperty(StringTable.CachedString60()),GetTrackList()));
+                    if(isCommandLoad) { PublishPlaylist(); ReportStatus(!isFileLoaded || !isPlaybackRestarted || player.GetProperty(StringTable.CachedString111())==StringTable.CachedString65() || player.GetProperty(StringTable.CachedString112())==StringTable.CachedString65() ? StringTable.CachedString77() : playing?StringTable.CachedString75() : StringTable.CachedString113(),StringTable.CachedString18(),StringTable.CachedString18()); }
                     // Logged once per file during the second between 1 s and 2 s, and only when
                     // lastActivity is set.
-                    if(lastActivity!=default(DateTime) && current>1 && current<2) LogMessage(StringTable.CachedString114()+stateSink.GetProperty(StringTable.CachedString115())+StringTable.CachedString116()+((Object[])GetTrackList()).Length);
+                    if(lastActivity!=default(DateTime) && current>1 && current<2) LogMessage(StringTable.CachedString114()+player.GetProperty(StringTable.CachedString115())+StringTable.CachedString116()+((Object[])GetTrackList()).Length);
                 }
             }
             // When lastActivity is set, more than 12 seconds without an update closes the window.
@@ -205,7 +205,7 @@ namespace App
         /// </summary>
         private void RebuildTrackMenus()
         {
-            speedMenu.DropDownItems.Clear(); qualityMenu.DropDownItems.Clear();
+            trackMenu.DropDownItems.Clear(); qualityMenu.DropDownItems.Clear();
             qualityMenu.DropDownItems.Add(StringTable.CachedString118(),null,new EventHandler(OnAutoTrackClick));
             Object[] tracks=GetTrackList() as Object[]; if(tracks==null) return;
             for(int i=0;i<tracks.Length;i++)
@@ -222,7 +222,7 @@ namespace App
                     String text=relay.SettingKey+StringTable.CachedString50()+relay.SettingValue;
                     if(d.ContainsKey(StringTable.CachedString88())) text+=StringTable.CachedString121()+d[StringTable.CachedString88()];
                     if(d.ContainsKey(StringTable.CachedString89())) text+=StringTable.CachedString121()+d[StringTable.CachedString89()];
-                    (relay.SettingKey==StringTable.CachedString119()?speedMenu:qualityMenu).DropDownItems.Add(text,null,new EventHandler(relay.OnTriggered));
+                    (relay.SettingKey==StringTable.CachedString119()?trackMenu:qualityMenu).DropDownItems.Add(text,null,new EventHandler(relay.OnTriggered));
                 }
             }
         }
@@ -238,7 +238,7 @@ namespace App
             // not the state it had before.
             previousWindowState=FormWindowState.Normal;
             isNavigationEnabled=false;
-            isCursorVisible=true;
+            isFullscreen=true;
             Bounds=Screen.FromControl(this).Bounds;
             menuButton.Text=StringTable.CachedString122();
             ApplyWindowLayout();
@@ -250,14 +250,14 @@ namespace App
             WakeControls();
             // The border style is None in both branches. Bounds are stored before WindowState
             // changes so a maximized window returns to its own normal size.
-            if(!isCursorVisible)
+            if(!isFullscreen)
             {
                 normalBounds=Bounds;
                 previousWindowState=WindowState;
                 WindowState=FormWindowState.Normal;
                 FormBorderStyle=FormBorderStyle.None;
                 Bounds=Screen.FromControl(this).Bounds;
-                isCursorVisible=true;
+                isFullscreen=true;
             }
             else
             {
@@ -266,31 +266,31 @@ namespace App
                 // the later Bounds write undo it.
                 Bounds=normalBounds;
                 WindowState=previousWindowState;
-                isCursorVisible=false;
+                isFullscreen=false;
             }
-            menuButton.Text=isCursorVisible?StringTable.CachedString122():StringTable.CachedString10();
+            menuButton.Text=isFullscreen?StringTable.CachedString122():StringTable.CachedString10();
             ApplyWindowLayout();
         }
         private void ApplyWindowLayout()
         {
             // The 800x500 minimum applies only outside fullscreen. Otherwise it could stop the
             // window from matching a smaller screen.
-            MinimumSize=isCursorVisible?Size.Empty:new Size(800,500);
-            if(isCursorVisible) Bounds=Screen.FromControl(this).Bounds;
+            MinimumSize=isFullscreen?Size.Empty:new Size(800,500);
+            if(isFullscreen) Bounds=Screen.FromControl(this).Bounds;
             // Fullscreen resets the zoom selection to none (-1).
             selectedZoomIndex=-1;
             AttachNativeVideo();
             Padding=Padding.Empty;
-            fullscreenButton.Text=isCursorVisible?StringTable.CachedString125():StringTable.CachedString11();
-            fullscreenButton.ToolTipText=isCursorVisible?StringTable.CachedString126():StringTable.CachedString13();
+            fullscreenButton.Text=isFullscreen?StringTable.CachedString125():StringTable.CachedString11();
+            fullscreenButton.ToolTipText=isFullscreen?StringTable.CachedString126():StringTable.CachedString13();
             fullscreenButton.AccessibleName=fullscreenButton.ToolTipText;
-            PlaybackStats();
+            LayoutStrip();
         }
         private void BeginWindowDrag(object sender, MouseEventArgs e)
         {
             // Only a single left click drags, so a double click still reaches the fullscreen
             // toggle. There is no drag in fullscreen or while isNavigationEnabled is set.
-            if(e.Button!=MouseButtons.Left || e.Clicks!=1 || isCursorVisible || isNavigationEnabled) return;
+            if(e.Button!=MouseButtons.Left || e.Clicks!=1 || isFullscreen || isNavigationEnabled) return;
             // Clicks on a tool strip item go to that item, not to the drag.
             if(sender==(object)topToolStrip && topToolStrip.GetItemAt(e.Location)!=null) return;
             ReleaseCapture();
@@ -325,13 +325,13 @@ namespace App
             // rather than the size the system suggests, and the message is marked handled.
             if(m.Msg==0x02E0)
             {
-                if(isCursorVisible) Bounds=Screen.FromControl(this).Bounds;
+                if(isFullscreen) Bounds=Screen.FromControl(this).Bounds;
                 m.Result=IntPtr.Zero;
                 return;
             }
             // WM_NCHITTEST, only for a normal-state window that is not fullscreen. Borderless
             // windows otherwise have no resize edges.
-            if(m.Msg==0x0084 && !isCursorVisible && !isNavigationEnabled && WindowState==FormWindowState.Normal)
+            if(m.Msg==0x0084 && !isFullscreen && !isNavigationEnabled && WindowState==FormWindowState.Normal)
             {
                 long lParam=m.LParam.ToInt64();
                 // lParam holds signed 16-bit screen coordinates. The short casts keep negative
@@ -362,8 +362,8 @@ namespace App
             if(keyData==(Keys.Control|Keys.Q)) { Close(); return true; }
             if(keyData==Keys.Escape && isNavigationEnabled) { Close(); return true; }
             if(keyData==Keys.F11) { ToggleFullscreen(); return true; }
-            if(keyData==Keys.Escape && isMuted) { EndPlayback(true); return true; }
-            if(keyData==Keys.Escape && isCursorVisible) { ToggleFullscreen(); return true; }
+            if(keyData==Keys.Escape && isFileActive) { EndPlayback(true); return true; }
+            if(keyData==Keys.Escape && isFullscreen) { ToggleFullscreen(); return true; }
             return base.ProcessCmdKey(ref msg,keyData);
         }
         /// <summary>
@@ -411,52 +411,52 @@ namespace App
             return p;
         }
         /// <summary>
-        /// Reads only after a file has loaded (isMuted and isScrubbing). Empty properties keep the
+        /// Reads only after a file has loaded (isFileActive and isFileLoaded). Empty properties keep the
         /// previous values, and negative values are clamped to 0.
         /// </summary>
         private void SnapshotPlaybackState()
         {
-            if(stateSink==null || !isMuted || !isScrubbing) return;
-            if(stateSink.GetProperty(StringTable.CachedString106())!=StringTable.CachedString18()) seekPosition=Math.Max(0,stateSink.GetDoubleProperty(StringTable.CachedString106()));
-            if(stateSink.GetProperty(StringTable.CachedString95())!=StringTable.CachedString18()) mediaDuration=Math.Max(0,stateSink.GetDoubleProperty(StringTable.CachedString95()));
-            dragOffset=Math.Max(0,stateSink.GetDoubleProperty(StringTable.CachedString136()));
-            if(stateSink.GetProperty(StringTable.CachedString97())!=StringTable.CachedString18()) clickCount=(int)stateSink.GetDoubleProperty(StringTable.CachedString97());
-            if(stateSink.GetProperty(StringTable.CachedString98())!=StringTable.CachedString18()) retryCount=(int)stateSink.GetDoubleProperty(StringTable.CachedString98());
+            if(player==null || !isFileActive || !isFileLoaded) return;
+            if(player.GetProperty(StringTable.CachedString106())!=StringTable.CachedString18()) seekPosition=Math.Max(0,player.GetDoubleProperty(StringTable.CachedString106()));
+            if(player.GetProperty(StringTable.CachedString95())!=StringTable.CachedString18()) mediaDuration=Math.Max(0,player.GetDoubleProperty(StringTable.CachedString95()));
+            mediaOffset=Math.Max(0,player.GetDoubleProperty(StringTable.CachedString136()));
+            if(player.GetProperty(StringTable.CachedString97())!=StringTable.CachedString18()) mediaWidth=(int)player.GetDoubleProperty(StringTable.CachedString97());
+            if(player.GetProperty(StringTable.CachedString98())!=StringTable.CachedString18()) mediaHeight=(int)player.GetDoubleProperty(StringTable.CachedString98());
         }
         private void ReportStatus(string state, string reason = "", string detail = "")
         {
-            if(!isPlaying) return;
+            if(!isCommandLoad) return;
             SnapshotPlaybackState();
             object payload;
             // The fields are cast to long, which truncates fractional seconds. For example, 59.9
             // becomes 59.
-            if(!isPaused) payload=new PlaybackSnapshot<string,string,string,long,long,long,int,int>(state,reason,detail,(long)mediaDuration,(long)seekPosition,(long)dragOffset,clickCount,retryCount);
+            if(!isPaused) payload=new PlaybackSnapshot<string,string,string,long,long,long,int,int>(state,reason,detail,(long)mediaDuration,(long)seekPosition,(long)mediaOffset,mediaWidth,mediaHeight);
             else payload=new TrackInfo<string,string,string,bool>(state,reason,detail,true);
             PostMessageToWeb(new DataMessage<string,string,object>(StringTable.CachedString137(),isPaused?StringTable.CachedString139():StringTable.CachedString138(),payload));
             // Appends a value divided by 1e6, which converts a micro-unit reading to whole units,
             // and adds it to the title text.
-            if(isControlsVisible && isMuted && stateSink!=null)
-                titleLabel.Text=titleLabel.Text+StringTable.CachedString121()+(stateSink.GetDoubleProperty(StringTable.CachedString140())/1e6).ToString(StringTable.CachedString141(),CultureInfo.InvariantCulture)+StringTable.CachedString142();
+            if(isControlsVisible && isFileActive && player!=null)
+                titleLabel.Text=titleLabel.Text+StringTable.CachedString121()+(player.GetDoubleProperty(StringTable.CachedString140())/1e6).ToString(StringTable.CachedString141(),CultureInfo.InvariantCulture)+StringTable.CachedString142();
         }
         private void PublishPlaylist()
         {
-            if(!isPlaying || isPaused || !isScrubbing) return;
+            if(!isCommandLoad || isPaused || !isFileLoaded) return;
             string[] languages=((object[])GetTrackList()).Cast<Dictionary<string,object>>().Where(IsListedTrack).Select(GetTrackLanguage).Where(HasTrackLanguage).ToArray();
             string json=serializer.Serialize(languages);
             // Posts only when the serialized list changes, so the timer does not resend identical
             // lists every tick.
-            if(json==pendingUrl) return;
-            pendingUrl=json;
+            if(json==lastPlaylistJson) return;
+            lastPlaylistJson=json;
             PostMessageToWeb(new PlaylistMessage<string,string[]>(StringTable.CachedString143(),languages));
         }
         private void ApplyVideoScaling()
         {
-            if(stateSink==null || !isScrubbing || isPaused) return;
-            stateSink.SetProperty(StringTable.CachedString144(),startPage==StringTable.CachedString134()?StringTable.CachedString70():StringTable.CachedString65());
-            stateSink.SetProperty(StringTable.CachedString145(),startPage==StringTable.CachedString133()?StringTable.CachedString65():StringTable.CachedString70());
-            stateSink.SetProperty(StringTable.CachedString146(),StringTable.CachedString147());
-            double videoWidth=stateSink.GetDoubleProperty(StringTable.CachedString148());
-            double videoHeight=stateSink.GetDoubleProperty(StringTable.CachedString149());
+            if(player==null || !isFileLoaded || isPaused) return;
+            player.SetProperty(StringTable.CachedString144(),scaleMode==StringTable.CachedString134()?StringTable.CachedString70():StringTable.CachedString65());
+            player.SetProperty(StringTable.CachedString145(),scaleMode==StringTable.CachedString133()?StringTable.CachedString65():StringTable.CachedString70());
+            player.SetProperty(StringTable.CachedString146(),StringTable.CachedString147());
+            double videoWidth=player.GetDoubleProperty(StringTable.CachedString148());
+            double videoHeight=player.GetDoubleProperty(StringTable.CachedString149());
             double panelWidth=videoPanel.ClientSize.Width;
             double panelHeight=videoPanel.ClientSize.Height;
             // A zero size, before the video or panel has dimensions, leaves the zoom at the reset
@@ -466,16 +466,16 @@ namespace App
             // 1920x1080 video in a 960x960 panel fits at 0.5. Filling the height needs 0.889, so
             // the zoom is log2(1.778), about 0.83.
             double fit=Math.Min(panelWidth/videoWidth,panelHeight/videoHeight);
-            double scale=startPage==StringTable.CachedString132()?panelWidth/videoWidth:startPage==StringTable.CachedString131()?panelHeight/videoHeight:fit;
-            if(scale>0 && fit>0) stateSink.SetProperty(StringTable.CachedString146(),Math.Log(scale/fit,2).ToString(CultureInfo.InvariantCulture));
+            double scale=scaleMode==StringTable.CachedString132()?panelWidth/videoWidth:scaleMode==StringTable.CachedString131()?panelHeight/videoHeight:fit;
+            if(scale>0 && fit>0) player.SetProperty(StringTable.CachedString146(),Math.Log(scale/fit,2).ToString(CultureInfo.InvariantCulture));
         }
-        private void ShowProfileDialog(bool isClosing)
+        private void ShowVoiceDialog(bool isClosing)
         {
             FormClosureState closure=new FormClosureState();
             closure.IsClosing=isClosing;
             closure.Owner=this;
             // Only one dialog at a time. A second request just activates the open one.
-            if(ownerWindow!=null) { ownerWindow.Activate(); return; }
+            if(voiceDialog!=null) { voiceDialog.Activate(); return; }
             CloseHandler closeHandler=new CloseHandler();
             closeHandler.ClosureState=closure;
             Form dialog=new Form();
@@ -544,7 +544,7 @@ namespace App
                     updater.CancelButton.Click+=new EventHandler(updater.OnCancelButtonClick);
                     closeButton.Click+=new EventHandler(closeHandler.OnClose);
                     closeHandler.Dialog.FormClosing+=new FormClosingEventHandler(updater.OnFormClosing);
-                    ownerWindow=closeHandler.Dialog;
+                    voiceDialog=closeHandler.Dialog;
                     try
                     {
                         closeHandler.Dialog.ShowDialog(this);
@@ -553,7 +553,7 @@ namespace App
                     {
                         // Cleared in finally so the dialog can be opened again even if ShowDialog
                         // throws.
-                        ownerWindow=null;
+                        voiceDialog=null;
                     }
                 }
                 finally
@@ -589,34 +589,34 @@ namespace App
         }
         private void InitializeLayout()
         {
-            pendingCount=40;
+            stripHeight=40;
             SuspendLayout();
             topToolStrip.Dock=DockStyle.None;
             topToolStrip.AutoSize=false;
             backdropPanel.Controls.Add(topToolStrip);
             Controls.Add(backdropPanel);
             backdropPanel.Dock=DockStyle.Top;
-            backdropPanel.Height=pendingCount;
+            backdropPanel.Height=stripHeight;
             backdropPanel.SendToBack();
             ResumeLayout(true);
-            PlaybackStats();
+            LayoutStrip();
             retryPanel.BringToFront();
             Resize+=new EventHandler(OnFormResize);
             animationTimer.Tick+=new EventHandler(OnAnimationTick);
             hideTimer.Tick+=new EventHandler(OnHideTimerTick);
         }
-        private void PlaybackStats()
+        private void LayoutStrip()
         {
             // While suppressed, the bar height follows the animation fraction. For example, 40 ×
             // 0.25 gives 10 px, and the strip is shifted up by 30 px so its bottom edge shows.
-            int visibleHeight=isSuppressed?(int)Math.Round(pendingCount*targetVolume):pendingCount;
+            int visibleHeight=isSuppressed?(int)Math.Round(stripHeight*stripFraction):stripHeight;
             if(isSuppressed)
             {
                 backdropPanel.Bounds=new Rectangle(0,0,ClientSize.Width,visibleHeight);
                 backdropPanel.BringToFront();
             }
-            else backdropPanel.Height=pendingCount;
-            topToolStrip.Bounds=new Rectangle(0,visibleHeight-pendingCount,ClientSize.Width,pendingCount);
+            else backdropPanel.Height=stripHeight;
+            topToolStrip.Bounds=new Rectangle(0,visibleHeight-stripHeight,ClientSize.Width,stripHeight);
             backdropPanel.Visible=visibleHeight>0;
             if(isSuppressed) PositionOverlay();
         }
@@ -624,16 +624,16 @@ namespace App
         {
             // Repeated calls with the same visibility do nothing, so the animation does not
             // restart.
-            if(isAnimating==visible) return;
-            UpdateActivity(now);
-            isAnimating=visible;
+            if(isStripShown==visible) return;
+            UpdateStripFraction(now);
+            isStripShown=visible;
             // The animation starts from the current fraction, so reversing it midway causes no
             // jump.
-            startVolume=targetVolume;
-            lastClickTime=now;
+            stripStartFraction=stripFraction;
+            stripAnimationStart=now;
             if(visible)
             {
-                PlaybackStats();
+                LayoutStrip();
                 topToolStrip.Visible=true;
             }
             animationTimer.Start();

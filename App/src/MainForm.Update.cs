@@ -55,7 +55,7 @@ namespace App {
 									throw new InvalidDataException(StringTable.CachedString640());
 								}
 								await fileStream.WriteAsync(buffer, 0, chunkLength, cancelSource.Token);
-								if (isDragging) {
+								if (isFormClosing) {
 									throw new OperationCanceledException();
 								}
 								int percent = (int) ((100L * totalRead) / stateInfo.A.size);
@@ -66,7 +66,7 @@ namespace App {
 
 					progress(100, StringTable.CachedString641(), stateInfo.A.size);
 					await Task.Run(new Action(launchContext.A));
-					if (isDragging) {
+					if (isFormClosing) {
 						throw new OperationCanceledException();
 					}
 					File.WriteAllText(Path.Combine(installDir, StringTable.CachedString642()), content);
@@ -122,10 +122,10 @@ namespace App {
 		private async Task<bool> PrepareAsync() {
 			CancelPendingWait();
 			int version = currentIndex;
-			isMuted = false;
-			isScrubbing = false;
-			isHovering = false;
-			if (stateSink != null) {
+			isFileActive = false;
+			isFileLoaded = false;
+			isPlaybackRestarted = false;
+			if (player != null) {
 				InvokeSafely(ReleasePlayer);
 			}
 			overlayPanel.Visible = false;
@@ -137,7 +137,7 @@ namespace App {
 				code = version
 			});
 			Task finished = await Task.WhenAny(completionSource.Task, Task.Delay(3000));
-			if (version != currentIndex || isDragging) {
+			if (version != currentIndex || isFormClosing) {
 				return false;
 			}
 			readyCompletion = null;
@@ -166,10 +166,10 @@ namespace App {
 			public void OnToggleClicked(object sender, EventArgs args) {
 				try {
 					g.A(Path.Combine(owner.dataDirectory, StringTable.CachedString161()), menuItem.Checked);
-					owner.isLoading = menuItem.Checked;
+					owner.isDiagnosticsEnabled = menuItem.Checked;
 					owner.k();
 				} catch (Exception ex) {
-					menuItem.Checked = owner.isLoading;
+					menuItem.Checked = owner.isDiagnosticsEnabled;
 					owner.LogMessage(StringTable.CachedString647() + ex.GetType().Name);
 					MessageBox.Show(owner, StringTable.CachedString648(), StringTable.CachedString649());
 				}
@@ -181,7 +181,7 @@ namespace App {
 			public bool enabled;
 
 			public void Invoke() {
-				owner.stateSink.SetBoolProperty(enabled);
+				owner.player.SetBoolProperty(enabled);
 			}
 		}
 	}

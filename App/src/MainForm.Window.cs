@@ -20,7 +20,7 @@ namespace App {
 		private readonly WebView2 webView = new WebView2 { Dock = DockStyle.Fill };
 		private readonly ToolStrip topToolStrip = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden };
 		private readonly ToolStripDropDownButton menuButton = new ToolStripDropDownButton(StringTable.CachedString10());
-		private readonly ToolStripDropDownButton speedMenu = new ToolStripDropDownButton("Tracks");
+		private readonly ToolStripDropDownButton trackMenu = new ToolStripDropDownButton("Tracks");
 		private readonly ToolStripDropDownButton qualityMenu = new ToolStripDropDownButton("Quality");
 		private readonly ToolStripLabel titleLabel = new ToolStripLabel();
 		private readonly ToolStripButton pauseButton = new ToolStripButton(StringTable.CachedString15());
@@ -33,26 +33,26 @@ namespace App {
 		private readonly System.Windows.Forms.Timer uiTimer = new System.Windows.Forms.Timer { Interval = 100 };
 		private readonly System.Windows.Forms.Timer animationTimer = new System.Windows.Forms.Timer { Interval = 15 };
 		private readonly System.Windows.Forms.Timer hideTimer = new System.Windows.Forms.Timer { Interval = 2500 };
-		private readonly PlaybackDiagnostics layoutState;
+		private readonly PlaybackDiagnostics diagnostics;
 		private readonly string dataDirectory;
 		private readonly string[] commandLine;
 		private readonly object logLock = new object();
-		private MpvPlayer stateSink;
-		private PlaybackRequest messageParams;
+		private MpvPlayer player;
+		private PlaybackRequest playbackRequest;
 		private TaskCompletionSource<bool> readyCompletion;
-		private Form ownerWindow;
+		private Form voiceDialog;
 		private Func<Task> retryAction;
 
-		private bool isMuted, isScrubbing, isHovering, isDragging, isResizing, isPlaying, isPaused, isSuppressed, isTopmost, isControlsVisible;
-		private bool isNavigationEnabled, isCursorVisible, isLoading, isSeeking;
-		// The tool strip starts shown: isAnimating is the visibility it moves to, targetVolume the
-		// shown fraction (0 hidden, 1 shown) and startVolume the fraction the animation started from.
-		private bool isAnimating = true;
-		private double targetVolume = 1, startVolume = 1;
-		private DateTime lastClickTime, lastActivity;
-		private int currentIndex, clickCount, retryCount, selectedZoomIndex = -1, pendingCount;
-		private double volume = 100, playbackRate = 1, lastVolume, seekPosition, mediaDuration, dragOffset;
-		private string pendingUrl, startPage, lastUrl;
+		private bool isFileActive, isFileLoaded, isPlaybackRestarted, isFormClosing, isResizing, isCommandLoad, isPaused, isSuppressed, isTopmost, isControlsVisible;
+		private bool isNavigationEnabled, isFullscreen, isDiagnosticsEnabled, isSeeking;
+		// The tool strip starts shown: isStripShown is the visibility it moves to, stripFraction the
+		// shown fraction (0 hidden, 1 shown) and stripStartFraction the fraction the animation started from.
+		private bool isStripShown = true;
+		private double stripFraction = 1, stripStartFraction = 1;
+		private DateTime stripAnimationStart, lastActivity;
+		private int currentIndex, mediaWidth, mediaHeight, selectedZoomIndex = -1, stripHeight;
+		private double volume = 100, playbackRate = 1, currentDuration, seekPosition, mediaDuration, mediaOffset;
+		private string lastPlaylistJson, scaleMode, preferredLanguage;
 		private Rectangle normalBounds;
 		private FormWindowState previousWindowState;
 
@@ -68,8 +68,8 @@ namespace App {
 			dataDirectory = AppPaths.EnsureDirectory(baseDirectory, AppPaths.DataRoot);
 			UpdateWorkspace.CleanupStale(Path.Combine(dataDirectory, StringTable.CachedString194()));
 			string flagFile = Path.Combine(dataDirectory, StringTable.CachedString161());
-			isLoading = File.Exists(flagFile) && File.ReadAllText(flagFile).Trim() == "1";
-			layoutState = new PlaybackDiagnostics(Path.Combine(dataDirectory, "diagnostics.log")) { Enabled = isLoading };
+			isDiagnosticsEnabled = File.Exists(flagFile) && File.ReadAllText(flagFile).Trim() == "1";
+			diagnostics = new PlaybackDiagnostics(Path.Combine(dataDirectory, "diagnostics.log")) { Enabled = isDiagnosticsEnabled };
 
 			Text = StringTable.CachedString3();
 			FormBorderStyle = FormBorderStyle.None;
@@ -80,10 +80,10 @@ namespace App {
 
 			ToolStripMenuItem openItem = new ToolStripMenuItem("Open URL…");
 			openItem.Click += OnOpenUrlClick;
-			ToolStripMenuItem diagnosticsItem = new ToolStripMenuItem("Diagnostics") { CheckOnClick = true, Checked = isLoading };
+			ToolStripMenuItem diagnosticsItem = new ToolStripMenuItem("Diagnostics") { CheckOnClick = true, Checked = isDiagnosticsEnabled };
 			diagnosticsItem.Click += new MenuToggleHandler { menuItem = diagnosticsItem, owner = this }.OnToggleClicked;
 			menuButton.DropDownItems.AddRange(new ToolStripItem[] { openItem, diagnosticsItem });
-			topToolStrip.Items.AddRange(new ToolStripItem[] { menuButton, pauseButton, new ToolStripControlHost(seekBar), titleLabel, speedMenu, qualityMenu, fullscreenButton });
+			topToolStrip.Items.AddRange(new ToolStripItem[] { menuButton, pauseButton, new ToolStripControlHost(seekBar), titleLabel, trackMenu, qualityMenu, fullscreenButton });
 
 			Button retryButton = new Button { Text = "Retry", Width = 160, Height = 40, FlatStyle = FlatStyle.Flat, BackColor = Color.White, ForeColor = Color.Black };
 			retryButton.Click += async (sender, e) => { if (retryAction != null) await retryAction(); };
@@ -100,12 +100,12 @@ namespace App {
 			seekBar.MouseDown += (sender, e) => isSeeking = true;
 			seekBar.MouseUp += (sender, e) => {
 				isSeeking = false;
-				if (isMuted && stateSink != null && lastVolume > 0)
-					stateSink.Command(StringTable.CachedString94(), (seekBar.Value / 1000.0 * lastVolume).ToString(CultureInfo.InvariantCulture), StringTable.CachedString605());
+				if (isFileActive && player != null && currentDuration > 0)
+					player.Command(StringTable.CachedString94(), (seekBar.Value / 1000.0 * currentDuration).ToString(CultureInfo.InvariantCulture), StringTable.CachedString605());
 			};
 			pauseButton.Click += (sender, e) => {
-				if (isMuted && stateSink != null)
-					stateSink.SetProperty(StringTable.CachedString75(), stateSink.GetProperty(StringTable.CachedString75()) == StringTable.CachedString65() ? StringTable.CachedString70() : StringTable.CachedString65());
+				if (isFileActive && player != null)
+					player.SetProperty(StringTable.CachedString75(), player.GetProperty(StringTable.CachedString75()) == StringTable.CachedString65() ? StringTable.CachedString70() : StringTable.CachedString65());
 			};
 			fullscreenButton.Click += (sender, e) => ToggleFullscreen();
 			foreach (Control control in new Control[] { topToolStrip, backdropPanel }) {
@@ -116,7 +116,7 @@ namespace App {
 				control.MouseMove += (sender, e) => WakeControls();
 			ResizeBegin += (sender, e) => isResizing = true;
 			ResizeEnd += (sender, e) => isResizing = false;
-			FormClosing += (sender, e) => { isDragging = true; EndPlayback(false); };
+			FormClosing += (sender, e) => { isFormClosing = true; EndPlayback(false); };
 			Shown += OnShown;
 		}
 
@@ -132,7 +132,7 @@ namespace App {
 				string[] settings = File.Exists(settingsFile) ? File.ReadAllLines(settingsFile) : new string[0];
 				string startAddress = settings.Length > 0 ? settings[0].Trim() : "";
 				string manifestAddress = settings.Length > 1 ? settings[1].Trim() : "";
-				if (startAddress.Length > 0) await SendCommandAsync(startAddress, true, true);
+				if (startAddress.Length > 0) await LoadPageAsync(startAddress, true, true);
 				else LogMessage("No start page in " + settingsFile);
 				if (manifestAddress.Length > 0) await CheckForUpdateAsync(manifestAddress);
 				else LogMessage("No update manifest in " + settingsFile);
@@ -145,12 +145,12 @@ namespace App {
 		/// Navigates the web view. When the page does not come, the failure is logged if logFailure is
 		/// set, and if showRetry is set the retry panel shows with a button that tries again.
 		/// </summary>
-		private async Task SendCommandAsync(string url, bool showRetry, bool logFailure) {
+		private async Task LoadPageAsync(string url, bool showRetry, bool logFailure) {
 			retryPanel.Visible = false;
 			if (await TryNavigateAsync(url)) return;
 			if (logFailure) LogMessage("Page did not load: " + url);
 			if (!showRetry) return;
-			retryAction = () => SendCommandAsync(url, showRetry, logFailure);
+			retryAction = () => LoadPageAsync(url, showRetry, logFailure);
 			retryPanel.Visible = true;
 			retryPanel.BringToFront();
 		}
@@ -202,19 +202,19 @@ namespace App {
 
 		private void SetVolume(double value) {
 			volume = value;
-			if (stateSink != null) stateSink.SetProperty(StringTable.CachedString60(), value.ToString(CultureInfo.InvariantCulture));
+			if (player != null) player.SetProperty(StringTable.CachedString60(), value.ToString(CultureInfo.InvariantCulture));
 		}
 
 		private void ReleasePlayer() {
 			uiTimer.Stop();
-			if (stateSink != null) stateSink.Dispose();
-			stateSink = null;
+			if (player != null) player.Dispose();
+			player = null;
 		}
 
 		private void ReleasePlayerAfterEnd() {
 			ReleasePlayer();
 			seekBar.Value = 0;
-			speedMenu.DropDownItems.Clear();
+			trackMenu.DropDownItems.Clear();
 			qualityMenu.DropDownItems.Clear();
 		}
 
@@ -226,7 +226,7 @@ namespace App {
 			hideTimer.Stop();
 			if (pinned) hideTimer.Start();
 			else SetControlsVisible(true, DateTime.UtcNow);
-			PlaybackStats();
+			LayoutStrip();
 		}
 
 		private void AttachNativeVideo() {
@@ -239,12 +239,12 @@ namespace App {
 		/// strip slides over it.
 		/// </summary>
 		private void PositionOverlay() {
-			int top = isSuppressed ? 0 : pendingCount;
+			int top = isSuppressed ? 0 : stripHeight;
 			overlayPanel.Bounds = new Rectangle(0, top, ClientSize.Width, Math.Max(0, ClientSize.Height - top));
 		}
 
 		private void UpdateDiagnostics() {
-			titleLabel.ToolTipText = layoutState.Enabled ? layoutState.LastSample : "";
+			titleLabel.ToolTipText = diagnostics.Enabled ? diagnostics.LastSample : "";
 		}
 
 		private void WakeControls() {
@@ -256,20 +256,20 @@ namespace App {
 		}
 
 		/// <summary>
-		/// Brings targetVolume to the shown fraction at the given time: the animation runs for 200 ms
-		/// from startVolume towards 1 (showing) or 0 (hiding).
+		/// Brings stripFraction to the shown fraction at the given time: the animation runs for 200 ms
+		/// from stripStartFraction towards 1 (showing) or 0 (hiding).
 		/// </summary>
-		private void UpdateActivity(DateTime now) {
-			double progress = Math.Max(0, Math.Min(1, (now - lastClickTime).TotalMilliseconds / 200));
-			targetVolume = startVolume + ((isAnimating ? 1 : 0) - startVolume) * progress;
+		private void UpdateStripFraction(DateTime now) {
+			double progress = Math.Max(0, Math.Min(1, (now - stripAnimationStart).TotalMilliseconds / 200));
+			stripFraction = stripStartFraction + ((isStripShown ? 1 : 0) - stripStartFraction) * progress;
 		}
 
 		private void OnAnimationTick(object sender, EventArgs e) {
-			UpdateActivity(DateTime.UtcNow);
-			PlaybackStats();
-			if (targetVolume != (isAnimating ? 1 : 0)) return;
+			UpdateStripFraction(DateTime.UtcNow);
+			LayoutStrip();
+			if (stripFraction != (isStripShown ? 1 : 0)) return;
 			animationTimer.Stop();
-			if (!isAnimating) topToolStrip.Visible = false;
+			if (!isStripShown) topToolStrip.Visible = false;
 		}
 
 		private void OnHideTimerTick(object sender, EventArgs e) {
@@ -279,12 +279,12 @@ namespace App {
 		}
 
 		private void OnFormResize(object sender, EventArgs e) {
-			PlaybackStats();
+			LayoutStrip();
 			AttachNativeVideo();
 		}
 
 		private void OnAutoTrackClick(object sender, EventArgs e) {
-			InvokeSafely(() => stateSink?.SetProperty(StringTable.CachedString186(), StringTable.CachedString69()));
+			InvokeSafely(() => player?.SetProperty(StringTable.CachedString186(), StringTable.CachedString69()));
 		}
 
 		private static bool IsListedTrack(Dictionary<string, object> track) {
@@ -300,11 +300,11 @@ namespace App {
 		}
 
 		/// <summary>
-		/// Applies isLoading: the recorder, and with a player, mpv's log messages.
+		/// Applies isDiagnosticsEnabled: the recorder, and with a player, mpv's log messages.
 		/// </summary>
 		private void k() {
-			layoutState.Enabled = isLoading;
-			if (stateSink != null) InvokeSafely(new ToggleInvoker { owner = this, enabled = isLoading }.Invoke);
+			diagnostics.Enabled = isDiagnosticsEnabled;
+			if (player != null) InvokeSafely(new ToggleInvoker { owner = this, enabled = isDiagnosticsEnabled }.Invoke);
 		}
 
 		private sealed class ho {

@@ -119,9 +119,9 @@ namespace App
             }
             else if (type == StringTable.CachedString550())
             {
-                // Volume steps apply only when isMuted is set and a playback engine exists. Any
+                // Volume steps apply only when isFileActive is set and a playback engine exists. Any
                 // other step value is dropped without a reply.
-                if (!isMuted || stateSink == null)
+                if (!isFileActive || player == null)
                 {
                     return;
                 }
@@ -132,7 +132,7 @@ namespace App
                 }
                 // Clamps the new volume to 0..100. For example, 98 + 5 gives 100, and 3 - 5 gives
                 // 0.
-                double volume = Math.Max(0, Math.Min(100, stateSink.GetDoubleProperty(StringTable.CachedString60()) + step));
+                double volume = Math.Max(0, Math.Min(100, player.GetDoubleProperty(StringTable.CachedString60()) + step));
                 SetVolume(volume);
                 // The clamped volume is echoed back so the page shows what was actually applied.
                 PostMessageToWeb(new Pair<string, double>(StringTable.CachedString552(), volume));
@@ -176,17 +176,17 @@ namespace App
             {
                 // The remaining message types all need the playback engine, so they are dropped
                 // when none exists.
-                if (stateSink == null)
+                if (player == null)
                 {
                     return;
                 }
                 if (type == StringTable.CachedString75())
                 {
-                    stateSink.SetProperty(StringTable.CachedString75(), Convert.ToBoolean(message[StringTable.CachedString553()]) ? StringTable.CachedString65() : StringTable.CachedString70());
+                    player.SetProperty(StringTable.CachedString75(), Convert.ToBoolean(message[StringTable.CachedString553()]) ? StringTable.CachedString65() : StringTable.CachedString70());
                 }
                 else if (type == StringTable.CachedString94())
                 {
-                    stateSink.Command(new[]
+                    player.Command(new[]
                     {
                         StringTable.CachedString94(),
                         Convert.ToDouble(message[StringTable.CachedString559()]).ToString(CultureInfo.InvariantCulture),
@@ -205,7 +205,7 @@ namespace App
                     }
                     // A negative track id maps to the "off" value. Any other id is passed as its
                     // decimal text.
-                    stateSink.SetProperty(settingKey == StringTable.CachedString119() ? StringTable.CachedString561() : StringTable.CachedString186(), trackId < 0 ? StringTable.CachedString70() : trackId.ToString());
+                    player.SetProperty(settingKey == StringTable.CachedString119() ? StringTable.CachedString561() : StringTable.CachedString186(), trackId < 0 ? StringTable.CachedString70() : trackId.ToString());
                 }
             }
         }
@@ -302,9 +302,9 @@ namespace App
                     {
                         throw new ArgumentException(StringTable.CachedString598());
                     }
-                    string locale =
+                    string requestedScale =
                         ValidateChoice(GetStringSetting(commandObject, StringTable.CachedString599(), StringTable.CachedString19()));
-                    string profile =
+                    string language =
                         NormalizeLanguage(GetStringSetting(commandObject, StringTable.CachedString600(), StringTable.CachedString18()));
                     // The page's flag counts only for the first load command. The second command
                     // (the one that starts paused) always has it off.
@@ -328,37 +328,37 @@ namespace App
                     }
                     // Playback state is reset before PlayFile so that events raised for the new
                     // file see fresh counters and positions.
-                    isPlaying = true;
+                    isCommandLoad = true;
                     isPaused = commandName == StringTable.CachedString574();
                     playbackRate = rate;
-                    startPage = locale;
-                    lastUrl = profile;
+                    scaleMode = requestedScale;
+                    preferredLanguage = language;
                     isSuppressed = isEnabled;
-                    seekPosition = mediaDuration = dragOffset = 0;
-                    clickCount = retryCount = 0;
-                    pendingUrl = StringTable.CachedString18();
+                    seekPosition = mediaDuration = mediaOffset = 0;
+                    mediaWidth = mediaHeight = 0;
+                    lastPlaylistJson = StringTable.CachedString18();
                     PlayFile(mediaSource, seconds, commandObject.ContainsKey(StringTable.CachedString602()) ? commandObject[StringTable.CachedString602()] as Dictionary<string, object> : null);
                     // The paused load sets an engine property and hides the overlay so the web
                     // page stays in front.
                     if (isPaused)
                     {
-                        stateSink.SetProperty(StringTable.CachedString603(), StringTable.CachedString70());
+                        player.SetProperty(StringTable.CachedString603(), StringTable.CachedString70());
                         overlayPanel.Visible = false;
                         webView.BringToFront();
                     }
                 }
                 else if (commandName == StringTable.CachedString575() || commandName == StringTable.CachedString576())
                 {
-                    if (isMuted && stateSink != null)
+                    if (isFileActive && player != null)
                     {
-                        stateSink.SetProperty(StringTable.CachedString75(), StringTable.CachedString70());
+                        player.SetProperty(StringTable.CachedString75(), StringTable.CachedString70());
                     }
                 }
                 else if (commandName == StringTable.CachedString577() || commandName == StringTable.CachedString578())
                 {
-                    if (isMuted && stateSink != null)
+                    if (isFileActive && player != null)
                     {
-                        stateSink.SetProperty(StringTable.CachedString75(), StringTable.CachedString65());
+                        player.SetProperty(StringTable.CachedString75(), StringTable.CachedString65());
                     }
                 }
                 else if (commandName == StringTable.CachedString579())
@@ -368,11 +368,11 @@ namespace App
                     {
                         throw new ArgumentException(StringTable.CachedString604());
                     }
-                    if (isMuted && stateSink != null)
+                    if (isFileActive && player != null)
                     {
-                        // Seeks only when isMuted is set and the engine exists. The position range
+                        // Seeks only when isFileActive is set and the engine exists. The position range
                         // check still runs either way.
-                        stateSink.Command(new[] { StringTable.CachedString94(), position.ToString(CultureInfo.InvariantCulture), StringTable.CachedString605() });
+                        player.Command(new[] { StringTable.CachedString94(), position.ToString(CultureInfo.InvariantCulture), StringTable.CachedString605() });
                     }
                 }
                 else if (commandName == StringTable.CachedString580())
@@ -396,37 +396,37 @@ namespace App
                     // The rate is stored even without an engine, so it can be used by later
                     // playback.
                     playbackRate = newRate;
-                    if (isMuted && stateSink != null)
+                    if (isFileActive && player != null)
                     {
-                        stateSink.SetProperty(StringTable.CachedString66(), newRate.ToString(CultureInfo.InvariantCulture));
+                        player.SetProperty(StringTable.CachedString66(), newRate.ToString(CultureInfo.InvariantCulture));
                     }
                 }
                 else if (commandName == StringTable.CachedString583())
                 {
-                    lastUrl =
+                    preferredLanguage =
                         NormalizeLanguage(GetStringSetting(commandObject, StringTable.CachedString332(), StringTable.CachedString18()));
-                    if (stateSink != null && isMuted)
+                    if (player != null && isFileActive)
                     {
-                        stateSink.SetProperty(StringTable.CachedString67(), lastUrl);
+                        player.SetProperty(StringTable.CachedString67(), preferredLanguage);
                         // Looks up the track whose id field equals the chosen language. When none
                         // matches, a fixed fallback value is set instead.
                         var track = ((object[])GetTrackList()).Cast<Dictionary<string, object>>()
-                            .FirstOrDefault(candidate => GetStringSetting(candidate, StringTable.CachedString86(), StringTable.CachedString18()) == lastUrl);
-                        stateSink.SetProperty(StringTable.CachedString561(), track == null ? StringTable.CachedString69() : GetStringSetting(track, StringTable.CachedString86(), StringTable.CachedString18()));
+                            .FirstOrDefault(candidate => GetStringSetting(candidate, StringTable.CachedString86(), StringTable.CachedString18()) == preferredLanguage);
+                        player.SetProperty(StringTable.CachedString561(), track == null ? StringTable.CachedString69() : GetStringSetting(track, StringTable.CachedString86(), StringTable.CachedString18()));
                     }
                 }
                 else if (commandName == StringTable.CachedString584())
                 {
-                    startPage =
+                    scaleMode =
                         ValidateChoice(GetStringSetting(commandObject, StringTable.CachedString599(), StringTable.CachedString19()));
                     ApplyVideoScaling();
                 }
                 else if (commandName == StringTable.CachedString585())
                 {
                     isTopmost = GetStringSetting(commandObject, StringTable.CachedString607(), StringTable.CachedString18()) == StringTable.CachedString608();
-                    if (stateSink != null)
+                    if (player != null)
                     {
-                        stateSink.SetProperty(StringTable.CachedString68(), isTopmost ? StringTable.CachedString70() : StringTable.CachedString69());
+                        player.SetProperty(StringTable.CachedString68(), isTopmost ? StringTable.CachedString70() : StringTable.CachedString69());
                     }
                 }
                 else if (commandName == StringTable.CachedString586())
@@ -452,15 +452,15 @@ namespace App
                 }
                 else if (commandName == StringTable.CachedString590())
                 {
-                    ShowProfileDialog(false);
+                    ShowVoiceDialog(false);
                 }
                 else if (commandName == StringTable.CachedString591())
                 {
-                    ShowProfileDialog(true);
+                    ShowVoiceDialog(true);
                 }
                 else if (commandName == StringTable.CachedString592())
                 {
-                    await SendCommandAsync(GetStringSetting(commandObject, StringTable.CachedString128(), StringTable.CachedString18()), true, false);
+                    await LoadPageAsync(GetStringSetting(commandObject, StringTable.CachedString128(), StringTable.CachedString18()), true, false);
                 }
                 else if (commandName == StringTable.CachedString593() ||
                          commandName == StringTable.CachedString594() ||
@@ -476,8 +476,8 @@ namespace App
                 {
                     throw new ArgumentException(StringTable.CachedString613());
                 }
-                // No acknowledgement is posted while isDragging is set.
-                if (!isDragging)
+                // No acknowledgement is posted while isFormClosing is set.
+                if (!isFormClosing)
                 {
                     PostMessageToWeb(new Notice<string, string, bool>(StringTable.CachedString611(), commandName, true));
                 }
@@ -490,10 +490,10 @@ namespace App
                 PostMessageToWeb(new ErrorMessage<string, string, bool, string>(StringTable.CachedString611(), commandName, false, StringTable.CachedString615()));
                 if (commandName == StringTable.CachedString573() || commandName == StringTable.CachedString574())
                 {
-                    // A failed load stops playback, then restores isPlaying and isPaused before
+                    // A failed load stops playback, then restores isCommandLoad and isPaused before
                     // reporting status, so the reported state matches the request.
                     StopPlayback();
-                    isPlaying = true;
+                    isCommandLoad = true;
                     isPaused = commandName == StringTable.CachedString574();
                     ReportStatus(StringTable.CachedString79(), StringTable.CachedString616(), StringTable.CachedString617());
                 }
@@ -515,7 +515,7 @@ namespace App
 
             public void ApplySetting()
             {
-                Owner.stateSink.SetProperty(SettingKey == StringTable.CachedString119() ? StringTable.CachedString561() : StringTable.CachedString186(), SettingValue);
+                Owner.player.SetProperty(SettingKey == StringTable.CachedString119() ? StringTable.CachedString561() : StringTable.CachedString186(), SettingValue);
             }
         }
 
@@ -566,8 +566,8 @@ namespace App
                     Format = format,
                     Arguments = args,
                 };
-                // Skips logging once the owner is disposed or while isDragging is set.
-                if (ClosureState.Owner.IsDisposed || ClosureState.Owner.isDragging)
+                // Skips logging once the owner is disposed or while isFormClosing is set.
+                if (ClosureState.Owner.IsDisposed || ClosureState.Owner.isFormClosing)
                 {
                     return;
                 }
