@@ -99,7 +99,7 @@ namespace Tests
         {
             string expected = mib ? (bytes / 1048576.0).ToString(StringTable.CachedString141()) + StringTable.CachedString278()
                 : (bytes / 1024.0).ToString(StringTable.CachedString147()) + StringTable.CachedString279();
-            Assert.Equal(expected, UpdateDialog.Size(bytes));
+            Assert.Equal(expected, UpdateDialog.FormatSize(bytes));
         }
 
         // A failed status throws before anything is read; then the response's address is checked

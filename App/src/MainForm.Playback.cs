@@ -47,7 +47,7 @@ namespace App
                 player.SetProperty(StringTable.CachedString68(), isTopmost ? StringTable.CachedString70() : StringTable.CachedString69());
                 if(diagnostics != null && diagnostics.Enabled)
                 {
-                    player.SetBoolProperty(true); diagnostics.SafeConnect(new Func<String,String>(player.GetProperty),playbackRequest,originalUrl);
+                    player.RequestLogMessages(true); diagnostics.SafeConnect(new Func<String,String>(player.GetProperty),playbackRequest,originalUrl);
                 }
                 // The start offset is appended to an option string. For example, 12.5 is sent as
                 // the text "12.5" after that option prefix.
@@ -520,8 +520,8 @@ namespace App
                     actionButton.Top=154;
                     actionButton.Width=255;
                     actionButton.Height=32;
-                    updater.CloseButton=actionButton;
-                    closeHandler.Dialog.Controls.AddRange(new Control[]{updater.StatusLabel,updater.CancelButton,closeButton,updater.CloseButton});
+                    updater.ActionButton=actionButton;
+                    closeHandler.Dialog.Controls.AddRange(new Control[]{updater.StatusLabel,updater.CancelButton,closeButton,updater.ActionButton});
                     closeHandler.Dialog.CancelButton=closeButton;
                     updater.LogAction=new Action<string,object[]>(updater.PostLog);
                     ComboBox selector=new ComboBox();
@@ -529,18 +529,18 @@ namespace App
                     selector.Top=115;
                     selector.Width=430;
                     selector.DropDownStyle=ComboBoxStyle.DropDownList;
-                    updater.ModeSelector=selector;
-                    foreach(SpeechEngine.InputDevice device in SpeechEngine.GetInputDevices()) updater.ModeSelector.Items.Add(device);
+                    updater.DeviceSelector=selector;
+                    foreach(SpeechEngine.InputDevice device in SpeechEngine.GetInputDevices()) updater.DeviceSelector.Items.Add(device);
                     // SelectedIndex 0 assumes at least one input device is listed. An empty list
                     // throws here.
-                    updater.ModeSelector.SelectedIndex=0;
-                    closeHandler.Dialog.Controls.Add(updater.ModeSelector);
+                    updater.DeviceSelector.SelectedIndex=0;
+                    closeHandler.Dialog.Controls.Add(updater.DeviceSelector);
                     updater.IsStopped=false;
                     updater.WasAvailable=false;
-                    updater.InvokeAction=new Action(updater.RefreshStatus);
-                    updater.InvokeAction();
-                    closeHandler.Dialog.Activated+=new EventHandler(updater.OnInvokeRequested);
-                    updater.CloseButton.Click+=new EventHandler(updater.OnCloseButtonClick);
+                    updater.RefreshAction=new Action(updater.RefreshStatus);
+                    updater.RefreshAction();
+                    closeHandler.Dialog.Activated+=new EventHandler(updater.OnDialogActivated);
+                    updater.ActionButton.Click+=new EventHandler(updater.OnActionButtonClick);
                     updater.CancelButton.Click+=new EventHandler(updater.OnCancelButtonClick);
                     closeButton.Click+=new EventHandler(closeHandler.OnClose);
                     closeHandler.Dialog.FormClosing+=new FormClosingEventHandler(updater.OnFormClosing);

@@ -10,17 +10,13 @@ using Localization;
 
 namespace App {
 	internal sealed partial class MainForm : Form {
-		private async Task FetchToFileAsync(MediaSource mode, string content, Action<int, string, long> progress) {
-			ho stateInfo = new ho();
-			stateInfo.A = mode;
+		private async Task FetchToFileAsync(UpdateManifest manifest, string content, Action<int, string, long> progress) {
 			string installDir = null;
 			FileStream zipStream = null;
 			bool launched = false;
 
 			try {
 				try {
-					hp launchContext = new hp();
-					launchContext.sm = stateInfo;
 					string baseDir = AppDomain.CurrentDomain.BaseDirectory;
 					string archivePath = Path.Combine(baseDir, StringTable.CachedString637() + Guid.NewGuid().ToString(StringTable.CachedString193()));
 					using (FileStream probe = File.Create(archivePath)) { }
@@ -29,50 +25,50 @@ namespace App {
 					UpdateInstaller.EnsureNoReparsePoints(installDir);
 					Directory.CreateDirectory(installDir);
 					zipStream = UpdateWorkspace.OpenLock(installDir);
-					launchContext.sn = Path.Combine(installDir, StringTable.CachedString638());
+					string packagePath = Path.Combine(installDir, StringTable.CachedString638());
 					progress(0, StringTable.CachedString639(), 0L);
 					HttpClientHandler handler = new HttpClientHandler();
 					handler.AllowAutoRedirect = true;
 
 					using (HttpClient client = new HttpClient(handler))
 					using (CancellationTokenSource cancelSource = new CancellationTokenSource(TimeSpan.FromMinutes(15)))
-					using (HttpResponseMessage response = await client.GetAsync(stateInfo.A.packageUrl, HttpCompletionOption.ResponseHeadersRead, cancelSource.Token)) {
+					using (HttpResponseMessage response = await client.GetAsync(manifest.packageUrl, HttpCompletionOption.ResponseHeadersRead, cancelSource.Token)) {
 						response.EnsureSuccessStatusCode();
 						UpdateInstaller.ValidatePackageUrl(response.RequestMessage.RequestUri.ToString());
 						long? contentLength = response.Content.Headers.ContentLength;
-						if (contentLength.HasValue && contentLength.Value != stateInfo.A.size) {
+						if (contentLength.HasValue && contentLength.Value != manifest.size) {
 							throw new InvalidDataException(StringTable.CachedString291());
 						}
 
 						using (Stream responseStream = await response.Content.ReadAsStreamAsync())
-						using (FileStream fileStream = File.Create(launchContext.sn)) {
+						using (FileStream fileStream = File.Create(packagePath)) {
 							byte[] buffer = new byte[81920];
 							long totalRead = 0;
 							int chunkLength;
 							while ((chunkLength = await responseStream.ReadAsync(buffer, 0, buffer.Length, cancelSource.Token)) > 0) {
 								totalRead += chunkLength;
-								if (totalRead > stateInfo.A.size) {
+								if (totalRead > manifest.size) {
 									throw new InvalidDataException(StringTable.CachedString640());
 								}
 								await fileStream.WriteAsync(buffer, 0, chunkLength, cancelSource.Token);
 								if (isFormClosing) {
 									throw new OperationCanceledException();
 								}
-								int percent = (int) ((100L * totalRead) / stateInfo.A.size);
+								int percent = (int) ((100L * totalRead) / manifest.size);
 								progress(percent, StringTable.CachedString639(), totalRead);
 							}
 						}
 					}
 
-					progress(100, StringTable.CachedString641(), stateInfo.A.size);
-					await Task.Run(new Action(launchContext.A));
+					progress(100, StringTable.CachedString641(), manifest.size);
+					await Task.Run(() => UpdateInstaller.VerifyPackage(packagePath, manifest));
 					if (isFormClosing) {
 						throw new OperationCanceledException();
 					}
 					File.WriteAllText(Path.Combine(installDir, StringTable.CachedString642()), content);
 					string exePath = Path.Combine(installDir, StringTable.CachedString312());
 					File.Copy(Path.Combine(baseDir, StringTable.CachedString312()), exePath);
-					progress(100, StringTable.CachedString643(), stateInfo.A.size);
+					progress(100, StringTable.CachedString643(), manifest.size);
 					object[] value = new object[5] {
 						Process.GetCurrentProcess().Id,
 						StringTable.CachedString50(),
@@ -165,9 +161,9 @@ namespace App {
 
 			public void OnToggleClicked(object sender, EventArgs args) {
 				try {
-					g.A(Path.Combine(owner.dataDirectory, StringTable.CachedString161()), menuItem.Checked);
+					DiagnosticsFlag.Write(Path.Combine(owner.dataDirectory, StringTable.CachedString161()), menuItem.Checked);
 					owner.isDiagnosticsEnabled = menuItem.Checked;
-					owner.k();
+					owner.ApplyDiagnostics();
 				} catch (Exception ex) {
 					menuItem.Checked = owner.isDiagnosticsEnabled;
 					owner.LogMessage(StringTable.CachedString647() + ex.GetType().Name);
@@ -181,7 +177,7 @@ namespace App {
 			public bool enabled;
 
 			public void Invoke() {
-				owner.player.SetBoolProperty(enabled);
+				owner.player.RequestLogMessages(enabled);
 			}
 		}
 	}

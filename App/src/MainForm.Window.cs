@@ -161,7 +161,7 @@ namespace App {
 				using (HttpClient client = new HttpClient())
 				using (CancellationTokenSource cancel = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
 					text = new UTF8Encoding(false, true).GetString(await DownloadBytesAsync(client, manifestAddress, 65536, cancel.Token));
-				MediaSource manifest = UpdateInstaller.ParseManifest(text, UpdateInstaller.ReadEmbeddedKey());
+				UpdateManifest manifest = UpdateInstaller.ParseManifest(text, UpdateInstaller.ReadEmbeddedKey());
 				if (new Version(manifest.version) <= Assembly.GetExecutingAssembly().GetName().Version) {
 					LogMessage("Update check: no newer version than " + manifest.version);
 					return;
@@ -302,22 +302,9 @@ namespace App {
 		/// <summary>
 		/// Applies isDiagnosticsEnabled: the recorder, and with a player, mpv's log messages.
 		/// </summary>
-		private void k() {
+		private void ApplyDiagnostics() {
 			diagnostics.Enabled = isDiagnosticsEnabled;
 			if (player != null) InvokeSafely(new ToggleInvoker { owner = this, enabled = isDiagnosticsEnabled }.Invoke);
-		}
-
-		private sealed class ho {
-			public MediaSource A;
-		}
-
-		private sealed class hp {
-			public ho sm;
-			public string sn;
-
-			public void A() {
-				UpdateInstaller.VerifyPackage(sn, sm.A);
-			}
 		}
 
 		private sealed class LogDispatch {
@@ -339,10 +326,10 @@ namespace App {
 			/// The action button: recognition runs on a worker with the dialog's cancellation, and a
 			/// non-empty result goes to the page.
 			/// </summary>
-			public async void OnCloseButtonClick(object sender, EventArgs e) {
-				SpeechEngine.InputDevice device = (SpeechEngine.InputDevice)ModeSelector.SelectedItem;
+			public async void OnActionButtonClick(object sender, EventArgs e) {
+				SpeechEngine.InputDevice device = (SpeechEngine.InputDevice)DeviceSelector.SelectedItem;
 				CancellationToken token = Cancellation.CancellationSource.Token;
-				CloseButton.Enabled = ModeSelector.Enabled = false;
+				ActionButton.Enabled = DeviceSelector.Enabled = false;
 				try {
 					string text = await Task.Run(() => SpeechEngine.Recognize(token, LogAction, null, device.DeviceId));
 					if (IsStopped) return;
@@ -353,7 +340,7 @@ namespace App {
 				} catch (Exception ex) {
 					if (!IsStopped) StatusLabel.Text = ex.Message;
 				} finally {
-					if (!IsStopped) CloseButton.Enabled = ModeSelector.Enabled = true;
+					if (!IsStopped) ActionButton.Enabled = DeviceSelector.Enabled = true;
 				}
 			}
 
@@ -369,8 +356,8 @@ namespace App {
 	}
 
 	/// <summary>Writes the diagnostics flag file that MainForm reads back at start.</summary>
-	internal static class g {
-		internal static void A(string path, bool flag) {
+	internal static class DiagnosticsFlag {
+		internal static void Write(string path, bool flag) {
 			File.WriteAllText(path, flag ? "1" : "0");
 		}
 	}

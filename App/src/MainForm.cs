@@ -548,12 +548,12 @@ namespace App
             public FormClosureState ClosureState;
             public Label StatusLabel;
             public Button CancelButton;
-            public Button CloseButton;
+            public Button ActionButton;
             public Action<string, object[]> LogAction;
-            public ComboBox ModeSelector;
+            public ComboBox DeviceSelector;
             public bool IsStopped;
             public bool WasAvailable;
-            public Action InvokeAction;
+            public Action RefreshAction;
 
             public void PostLog(string format, object[] args)
             {
@@ -600,9 +600,9 @@ namespace App
                 }
                 WasAvailable = available;
             }
-            public void OnInvokeRequested(object sender, EventArgs e)
+            public void OnDialogActivated(object sender, EventArgs e)
             {
-                InvokeAction();
+                RefreshAction();
             }
         }
     }

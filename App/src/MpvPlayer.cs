@@ -76,7 +76,7 @@ namespace App
             }
         }
 
-        public void SetBoolProperty(bool enabled)
+        public void RequestLogMessages(bool enabled)
         {
             Check(mpv_request_log_messages(_handle, ToNative(enabled ? StringTable.CachedString209() : StringTable.CachedString70())));
         }
@@ -94,11 +94,11 @@ namespace App
         internal MpvEventData ReadEventData(MpvEvent ev)
         {
             if (ev.EventId != 2 || ev.Data == IntPtr.Zero) return null;
-            MpvEventNative raw = (MpvEventNative)Marshal.PtrToStructure(ev.Data, typeof(MpvEventNative));
+            MpvLogMessage raw = (MpvLogMessage)Marshal.PtrToStructure(ev.Data, typeof(MpvLogMessage));
             MpvEventData data = new MpvEventData();
-            data.Name = ReadString(raw.NameNative, 128);
-            data.Message = ReadString(raw.ExtraNative, 16384);
-            data.Kind = raw.KindNative;
+            data.Name = ReadString(raw.Prefix, 128);
+            data.Message = ReadString(raw.Text, 16384);
+            data.Kind = raw.LogLevel;
             return data;
         }
 
@@ -196,12 +196,12 @@ namespace App
             public IntPtr Data;
         }
 
-        private struct MpvEventNative
+        private struct MpvLogMessage
         {
-            public IntPtr NameNative;
-            public IntPtr MessageNative;
-            public IntPtr ExtraNative;
-            public int KindNative;
+            public IntPtr Prefix;
+            public IntPtr Level;
+            public IntPtr Text;
+            public int LogLevel;
         }
     }
 }

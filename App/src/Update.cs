@@ -33,7 +33,7 @@ namespace App
             percent = new Label { Text = StringTable.CachedString277(), Left = 40, Top = 126, Width = 480, Height = 56, TextAlign = ContentAlignment.MiddleCenter };
             progress = new FlatProgressBar { Left = 40, Top = 196, Width = 480, Height = 6, Visible = false };
             progressText = new Label { Left = 40, Top = 216, Width = 90, Height = 25, Visible = false };
-            sizeText = new Label { Text = Size(packageSize), Left = 140, Top = 216, Width = 380, Height = 25, TextAlign = ContentAlignment.MiddleRight };
+            sizeText = new Label { Text = FormatSize(packageSize), Left = 140, Top = 216, Width = 380, Height = 25, TextAlign = ContentAlignment.MiddleRight };
             install = new Button { Text = StringTable.CachedString35(), Left = 40, Top = 263, Width = 480, Height = 44, FlatStyle = FlatStyle.Flat, BackColor = Color.White, ForeColor = Color.Black };
             later = new Button { Text = StringTable.CachedString38(), Left = 40, Top = 317, Width = 480, Height = 44, FlatStyle = FlatStyle.Flat, ForeColor = Color.White };
             install.FlatAppearance.BorderSize = 0; later.FlatAppearance.BorderColor = Color.FromArgb(120, 120, 120);
@@ -43,29 +43,29 @@ namespace App
             // blocked so the install cannot be abandoned halfway.
             FormClosing += (sender, args) => { if (busy) args.Cancel = true; };
         }
-        internal static string Size(long b)
+        internal static string FormatSize(long bytes)
         {
             // Sizes of 1 MiB (1048576 bytes) and above show in MiB, smaller ones in KiB; for
             // example 1572864 bytes is 1.5 MiB.
-            return b >= 1048576 ? (b / 1048576.0).ToString(StringTable.CachedString141()) + StringTable.CachedString278() : (b / 1024.0).ToString(StringTable.CachedString147()) + StringTable.CachedString279();
+            return bytes >= 1048576 ? (bytes / 1048576.0).ToString(StringTable.CachedString141()) + StringTable.CachedString278() : (bytes / 1024.0).ToString(StringTable.CachedString147()) + StringTable.CachedString279();
         }
         internal async void StartInstall()
         {
             if (busy || Installer == null) return; busy = true; install.Enabled = false; install.Text = StringTable.CachedString314(); later.Enabled = false; later.Visible = false; progress.Visible = true; progress.Value = 0; progressText.Visible = true;
-            status.Text = StringTable.CachedString639(); percent.Text = StringTable.CachedString650(); sizeText.Text = Size(0) + StringTable.CachedString109() + Size(totalSize); progressText.Text = StringTable.CachedString651();
+            status.Text = StringTable.CachedString639(); percent.Text = StringTable.CachedString650(); sizeText.Text = FormatSize(0) + StringTable.CachedString109() + FormatSize(totalSize); progressText.Text = StringTable.CachedString651();
             // busy is cleared before Close, otherwise the FormClosing handler would cancel the
             // close.
             try { await Installer(ReportProgress); busy = false; DialogResult = DialogResult.OK; Close(); }
             catch { busy = false; install.Enabled = true; later.Enabled = true; later.Visible = true; install.Text = StringTable.CachedString313(); status.Text = StringTable.CachedString652(); percent.Text = StringTable.CachedString653(); install.Focus(); }
         }
 
-        void ReportProgress(int p, string s, long b)
+        void ReportProgress(int percentDone, string statusText, long bytesDone)
         {
             // The bar is clamped to 0–100, and the label shows the clamped value rather than the
             // raw one.
-            progress.Value = Math.Max(0, Math.Min(100, p)); status.Text = s;
-            progressText.Text = progress.Value + StringTable.CachedString47(); sizeText.Text = Size(b) + StringTable.CachedString109() + Size(totalSize);
-            if (p >= 100)
+            progress.Value = Math.Max(0, Math.Min(100, percentDone)); status.Text = statusText;
+            progressText.Text = progress.Value + StringTable.CachedString47(); sizeText.Text = FormatSize(bytesDone) + StringTable.CachedString109() + FormatSize(totalSize);
+            if (percentDone >= 100)
             {
                 percent.Text = StringTable.CachedString280();
                 install.Text = StringTable.CachedString281();
@@ -81,7 +81,7 @@ namespace App
         /// </summary>
         protected override void OnPaint(PaintEventArgs e) { base.OnPaint(e); e.Graphics.Clear(Color.FromArgb(88, 88, 88)); if (value > 0) e.Graphics.FillRectangle(Brushes.White, 0, 0, Width * value / 100, Height); }
     }
-    internal sealed class MediaSource
+    internal sealed class UpdateManifest
     {
         public string version { get; set; }
         public string packageUrl { get; set; }
@@ -97,7 +97,7 @@ namespace App
             using (var reader = new StreamReader(stream))
                 return reader.ReadToEnd();
         }
-        internal static MediaSource ParseManifest(string p, string s)
+        internal static UpdateManifest ParseManifest(string p, string s)
         {
             // The length cap applies before any parsing or signature work.
             if (p.Length > 65536) throw new InvalidDataException(StringTable.CachedString283());
@@ -117,7 +117,7 @@ namespace App
                     throw new InvalidDataException(StringTable.CachedString287());
             }
             // The decoder throws on invalid UTF-8 instead of replacing bytes.
-            var payload = serializer.Deserialize<MediaSource>(new UTF8Encoding(false, true).GetString(payloadBytes));
+            var payload = serializer.Deserialize<UpdateManifest>(new UTF8Encoding(false, true).GetString(payloadBytes));
             Version v;
             // Build and Revision are -1 when the version has only two or three parts, so all four
             // parts are required; this lets the later equality with the assembly version hold.
@@ -134,7 +134,7 @@ namespace App
                 u.UserInfo != StringTable.CachedString18() || p.Length > 8192)) throw new InvalidDataException(StringTable.CachedString290());
             return u;
         }
-        internal static void VerifyPackage(string p, MediaSource package)
+        internal static void VerifyPackage(string p, UpdateManifest package)
         {
             // Size is compared first, which is cheap and rejects truncated downloads before
             // hashing.
@@ -222,7 +222,7 @@ namespace App
             return extracted;
         }
 
-        internal static void Install(string p, string r, string workDir, MediaSource package, Action<int> progress = null)
+        internal static void Install(string p, string r, string workDir, UpdateManifest package, Action<int> progress = null)
         {
             // The hash is checked before anything is unpacked, so nothing from an unverified
             // archive reaches the disk.
