@@ -14,7 +14,7 @@ using Xunit;
 using WebView = Microsoft.Web.WebView2.WinForms.WebView2;
 
 namespace Tests {
-	// Issue 4: the page bridge.
+	// The page bridge.
 	public class PageBridgeTests : TempFolderTests {
 		// StringTable.CachedString{n}(): whatever its text.
 		internal static string S(int n) => (string)typeof(StringTable).GetMethod("CachedString" + n, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);

@@ -8,7 +8,7 @@ using Localization;
 using Xunit;
 
 namespace Tests {
-	// Issue 3: the main window.
+	// The main window.
 	public class WindowTests : TempFolderTests {
 		static bool Key(MainForm form, Keys keys) => (bool)form.Call("ProcessCmdKey", Message.Create(form.Handle, 0x100, IntPtr.Zero, IntPtr.Zero), keys);
 

@@ -61,7 +61,7 @@ namespace App
             catch
             {
                 if (diagnostics!=null) diagnostics.SafeTrack(StringTable.CachedString78());
-                overlayPanel.Visible = false; if (!isCommandLoad) { PinChrome(false); PostMessageToWeb((Object)new StatusNotice<string>(StringTable.CachedString79())); }
+                overlayPanel.Visible = false; if (!isCommandLoad) { PinChrome(false); PostMessageToWeb(new StatusNotice<string>(StringTable.CachedString79())); }
                 throw;
             }
         }
@@ -91,7 +91,7 @@ namespace App
             if(player!=null) InvokeSafely(new Action(ReleasePlayerAfterEnd));
             overlayPanel.Visible=false;
             PinChrome(false);
-            ((Control)webView).BringToFront();
+            webView.BringToFront();
             if(finishedWatch && isCommandLoad) ReportStatus(StringTable.CachedString81(),StringTable.CachedString18(),StringTable.CachedString18());
             isFileLoaded=false; isPlaybackRestarted=false;
             if(notify) PostMessageToWeb(new StatusNotice<string>(StringTable.CachedString82()));
@@ -292,7 +292,7 @@ namespace App
             // toggle. There is no drag in fullscreen or while isNavigationEnabled is set.
             if(e.Button!=MouseButtons.Left || e.Clicks!=1 || isFullscreen || isNavigationEnabled) return;
             // Clicks on a tool strip item go to that item, not to the drag.
-            if(sender==(object)topToolStrip && topToolStrip.GetItemAt(e.Location)!=null) return;
+            if(sender==topToolStrip && topToolStrip.GetItemAt(e.Location)!=null) return;
             ReleaseCapture();
             // WM_NCLBUTTONDOWN (161) with HTCAPTION (2) after releasing capture lets the system
             // drag the borderless window as if by its title bar.
@@ -301,7 +301,7 @@ namespace App
         private void OnTitleBarClick(object sender, MouseEventArgs e)
         {
             if(e.Button!=MouseButtons.Left) return;
-            if(sender==(object)topToolStrip && topToolStrip.GetItemAt(e.Location)!=null) return;
+            if(sender==topToolStrip && topToolStrip.GetItemAt(e.Location)!=null) return;
             ToggleFullscreen();
         }
         protected override CreateParams CreateParams

@@ -286,7 +286,7 @@ namespace App
 
                 // Supplied audio is assumed to be mono, so ConvertToMono is skipped for it.
                 WaveFormat format = audio == null ? OpenDevice(out device, deviceId, cancellation) : new WaveFormat { samplesPerSecond = sampleRate, channels = 1 };
-                recognizer = VoskRecognizerNew(model, (float)format.samplesPerSecond);
+                recognizer = VoskRecognizerNew(model, format.samplesPerSecond);
                 if (recognizer == IntPtr.Zero) throw new InvalidOperationException(Localization.StringTable.CachedString266());
                 cancellation.ThrowIfCancellationRequested();
                 if (audio != null)

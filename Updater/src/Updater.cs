@@ -52,7 +52,7 @@ namespace Updater
             // The strict UTF-8 decoder throws on invalid bytes instead of quietly replacing them.
             PackageManifest manifest = serializer.Deserialize<PackageManifest>(new UTF8Encoding(false, true).GetString(payload));
             // Build and Revision must both be present, so the version has four parts, as in
-            // 1.2.3.4. The comparison with the extracted assembly version on line 106 relies on
+            // 1.2.3.4. The comparison with the extracted assembly version in ApplyUpdate relies on
             // this. The size must lie between 1 byte and 1 GiB, and the hash must be 64 hex
             // characters.
             Version version; if (manifest == null || !Version.TryParse(manifest.version, out version) || version.Build < 0 || version.Revision < 0 || manifest.size <= 0 || manifest.size > MaxPackageBytes || !Regex.IsMatch(manifest.sha256 ?? "", "^[A-Fa-f0-9]{64}$")) throw new InvalidDataException("Invalid update manifest");
@@ -160,8 +160,8 @@ namespace Updater
                 // files that are new to the install are deleted. Errors are collected so that
                 // every item is still attempted.
                 foreach (string item in ((IEnumerable<string>)done).Reverse()) { try { string current = ResolveInside(applicationDir, item); if (backedUp.Contains(item)) File.Copy(ResolveInside(backup, item), current, true); else if (File.Exists(current)) File.Delete(current); } catch (Exception e) { rollbackErrors.Add(e); } }
-                // The backup folder is left in place when rollback is incomplete. Cleanup on line
-                // 162 skips an install that still has a backup folder.
+                // The backup folder is left in place when rollback is incomplete. TryDeleteInstall
+                // skips an install that still has a backup folder.
                 if (rollbackErrors.Count > 0) throw new AggregateException("Update failed and rollback was incomplete. Previous files are preserved in " + backup, rollbackErrors);
                 throw;
             }
