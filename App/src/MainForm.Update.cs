@@ -12,19 +12,19 @@ namespace App {
 	internal sealed partial class MainForm : Form {
 		private async Task FetchToFileAsync(UpdateManifest manifest, string content, Action<int, string, long> progress) {
 			string installDir = null;
-			FileStream zipStream = null;
+			FileStream lockStream = null;
 			bool launched = false;
 
 			try {
 				try {
 					string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-					string archivePath = Path.Combine(baseDir, StringTable.CachedString637() + Guid.NewGuid().ToString(StringTable.CachedString193()));
-					using (FileStream probe = File.Create(archivePath)) { }
-					File.Delete(archivePath);
+					string probePath = Path.Combine(baseDir, StringTable.CachedString637() + Guid.NewGuid().ToString(StringTable.CachedString193()));
+					using (FileStream probe = File.Create(probePath)) { }
+					File.Delete(probePath);
 					installDir = Path.Combine(dataDirectory, StringTable.CachedString194(), Guid.NewGuid().ToString(StringTable.CachedString193()));
 					UpdateInstaller.EnsureNoReparsePoints(installDir);
 					Directory.CreateDirectory(installDir);
-					zipStream = UpdateWorkspace.OpenLock(installDir);
+					lockStream = UpdateWorkspace.OpenLock(installDir);
 					string packagePath = Path.Combine(installDir, StringTable.CachedString638());
 					progress(0, StringTable.CachedString639(), 0L);
 					HttpClientHandler handler = new HttpClientHandler();
@@ -87,8 +87,8 @@ namespace App {
 					throw;
 				}
 			} finally {
-				if (zipStream != null) {
-					zipStream.Dispose();
+				if (lockStream != null) {
+					lockStream.Dispose();
 				}
 				if (!launched && installDir != null) {
 					UpdateWorkspace.TryDelete(installDir, false);

@@ -97,12 +97,12 @@ namespace App
             using (var reader = new StreamReader(stream))
                 return reader.ReadToEnd();
         }
-        internal static UpdateManifest ParseManifest(string p, string s)
+        internal static UpdateManifest ParseManifest(string json, string publicKeyXml)
         {
             // The length cap applies before any parsing or signature work.
-            if (p.Length > 65536) throw new InvalidDataException(StringTable.CachedString283());
+            if (json.Length > 65536) throw new InvalidDataException(StringTable.CachedString283());
             var serializer = new JavaScriptSerializer();
-            var envelope = serializer.Deserialize<Dictionary<string, string>>(p);
+            var envelope = serializer.Deserialize<Dictionary<string, string>>(json);
             var payloadBytes = Convert.FromBase64String(envelope[StringTable.CachedString284()]);
             var signature = Convert.FromBase64String(envelope[StringTable.CachedString285()]);
             using (var rsa = new RSACryptoServiceProvider())
@@ -110,7 +110,7 @@ namespace App
                 // The key is imported into a temporary container and is not kept in the machine's
                 // key store.
                 rsa.PersistKeyInCsp = false;
-                rsa.FromXmlString(s);
+                rsa.FromXmlString(publicKeyXml);
                 // The signature covers the raw payload bytes, and those exact bytes are decoded
                 // afterwards, so the checked data is the data used.
                 if (!rsa.VerifyData(payloadBytes, CryptoConfig.MapNameToOID(StringTable.CachedString286()), signature))
@@ -164,14 +164,14 @@ namespace App
                 throw new InvalidDataException(StringTable.CachedString297());
             return Path.Combine(parts);
         }
-        internal static string ResolveUnder(string p, string r)
+        internal static string ResolveUnder(string root, string relative)
         {
-            var b = Path.GetFullPath(p).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            var f = Path.GetFullPath(Path.Combine(p, r));
+            var rootPrefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var fullPath = Path.GetFullPath(Path.Combine(root, relative));
             // A trailing separator is added to the base first, so a sibling like "app2" does not
             // pass as being under "app".
-            if (!f.StartsWith(b, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(StringTable.CachedString298());
-            return f;
+            if (!fullPath.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(StringTable.CachedString298());
+            return fullPath;
         }
         internal static void EnsureNoReparsePoints(string p)
         {
@@ -184,13 +184,13 @@ namespace App
                     throw new InvalidDataException(StringTable.CachedString299());
             }
         }
-        internal static List<string> ExtractPackage(string p, string r)
+        internal static List<string> ExtractPackage(string packageFile, string targetDir)
         {
             var entries = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var extracted = new List<string>();
             long total = 0;
             bool foundExecutable = false;
-            using (var zip = ZipFile.OpenRead(p))
+            using (var zip = ZipFile.OpenRead(packageFile))
             {
                 if (zip.Entries.Count > 5000) throw new InvalidDataException(StringTable.CachedString300());
                 foreach (var entry in zip.Entries)
@@ -208,7 +208,7 @@ namespace App
                     // Directory entries are counted and validated but not written; their folders
                     // are created when a file inside them is extracted.
                     if (entry.FullName.EndsWith(StringTable.CachedString85())) continue;
-                    var destination = ResolveUnder(r, relative);
+                    var destination = ResolveUnder(targetDir, relative);
                     EnsureNoReparsePoints(destination);
                     Directory.CreateDirectory(Path.GetDirectoryName(destination));
                     // Overwrite is off, so an existing file in staging makes extraction fail.
