@@ -64,17 +64,17 @@ namespace Tests {
 
 		// Each case stops at another guard of SnapshotPlaybackState and ApplyVideoScaling (past them,
 		// the first resets mediaOffset from the bare player and the second throws on its properties).
-		// ReportStatus stays silent while not playing.
+		// ReportStatus stays silent without a load command.
 		[Theory]
 		[InlineData(false, true, true, false)]
 		[InlineData(true, false, true, true)]
 		[InlineData(true, true, false, false)]
-		public void PlaybackRulesReturnEarly(bool player, bool muted, bool scrubbing, bool paused) {
+		public void PlaybackRulesReturnEarly(bool hasPlayer, bool fileActive, bool fileLoaded, bool paused) {
 			using (FormHost host = new FormHost()) {
 				MainForm form = host.Form;
-				if (player) form.Set("player", Player());
-				form.Set("isFileActive", muted);
-				form.Set("isFileLoaded", scrubbing);
+				if (hasPlayer) form.Set("player", Player());
+				form.Set("isFileActive", fileActive);
+				form.Set("isFileLoaded", fileLoaded);
 				form.Set("isPaused", paused);
 				form.Set("mediaOffset", 7.0);
 				form.Call("SnapshotPlaybackState");
